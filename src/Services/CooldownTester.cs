@@ -57,7 +57,7 @@ internal static class CooldownTester
     private static readonly Dictionary<int, float> _baseCooldowns = new();
 
     /// <summary>The recovery rates the client is currently reporting (weapon, spell, ultimate, all).</summary>
-    public static (float weapon, float spell, float ultimate, float all) ClientRates()
+    public static (float Weapon, float Spell, float Ultimate, float All) ClientRates()
     {
         var entity = Core.LocalCharacter;
         // With no character or no ability bar all four rates are 0.

@@ -3,6 +3,9 @@ using Unity.Mathematics;
 
 namespace DragUI.Services;
 
+/// <summary>A boss's respawn state; Unknown until the tracker has seen it.</summary>
+internal enum HuntState { Unknown, NotDetected, Alive, Dead, Respawning, Due }
+
 /// <summary>
 /// One boss's respawn state as the tracker sees it - every field the screen, the
 /// announcement and the alarm read, in one place.

@@ -12,7 +12,7 @@ namespace DragUI.UI;
 /// </summary>
 internal sealed class CooldownPanel : Window
 {
-    public override Vector2 SavedPosition { get => Core.Settings.CooldownPanelPosition; set => Core.Settings.CooldownPanelPosition = value; }
+    public override Vector2 SavedPosition { get => Settings.CooldownPanelPosition; set => Settings.CooldownPanelPosition = value; }
 
     private const float PanelWidth = 720f;
     private const float RowHeight = 24f;

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
-using DragUI.Core;
 using DragUI.Services;
 using Hotkey = DragUI.Services.Hotkey;
 

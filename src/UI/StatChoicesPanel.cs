@@ -114,9 +114,9 @@ internal abstract class StatChoicesPanel : Window
         {
             _choices.Refresh();
             Refresh();
-        }, radius: 7f, enableSound: true).Rect, BarHeight - 2f, ButtonsY, ButtonWidth, ButtonHeight);
+        }, radius: 7f).Rect, BarHeight - 2f, ButtonsY, ButtonWidth, ButtonHeight);
 
-        _reset = UIFactory.CreateButton("Reset", Root, "Reset stats", 13f, AskReset, radius: 7f, enableSound: true);
+        _reset = UIFactory.CreateButton("Reset", Root, "Reset stats", 13f, AskReset, radius: 7f);
         UIFactory.Place(_reset.Rect, Width - (BarHeight - 2f) - ButtonWidth, ButtonsY, ButtonWidth, ButtonHeight);
         _reset.SetColors(Theme.Button, Theme.AccentHover);
 
@@ -135,7 +135,7 @@ internal abstract class StatChoicesPanel : Window
         {
             _choices.Choose(stat);
             Refresh();
-        }, radius: 8f, enableSound: true);
+        }, radius: 8f);
         UIFactory.Place(tile.Button.Rect, x, y, width, TileHeight);
         tile.Button.Label.alignment = TextAlignmentOptions.MidlineLeft;
         tile.Button.Label.fontStyle = FontStyles.Bold;

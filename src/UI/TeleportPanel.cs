@@ -97,7 +97,7 @@ internal sealed class TeleportPanel : Window
         // The toggle only flips the service state. Its label and colours follow in Refresh, which
         // compares Style so that SetColors is not called every frame.
         _toggle = UIFactory.CreateButton("Toggle", Root, "Off", 13f, () => AutoTeleport.SetEnabled(!AutoTeleport.Enabled),
-            corner: 7f, accessory: true);
+            radius: 7f, outline: true);
         UIFactory.Place(_toggle.Rect, Width - 12 - ToggleWidth, 51, ToggleWidth, 28);
 
         _autoInfo = UIFactory.CreateText("AutoInfo", Root, string.Empty, 11f, Theme.TextDim);
@@ -115,11 +115,11 @@ internal sealed class TeleportPanel : Window
         // ---- My teleports ----
         _listHeading = MutedHeading("MY TELEPORTS", ListY);
         _listHeading.rectTransform.sizeDelta = new Vector2(Width - 28 - 176, 20);
-        UIFactory.Place(UIFactory.CreateButton("Refresh", Root, "Refresh", 12f, TeleportStore.Refresh, corner: 6f,
-                accessory: true).Rect,
+        UIFactory.Place(UIFactory.CreateButton("Refresh", Root, "Refresh", 12f, TeleportStore.Refresh, radius: 6f,
+                outline: true).Rect,
             Width - 12 - SetWidth, 234, SetWidth, StatusHeight);
-        UIFactory.Place(UIFactory.CreateButton("PopOut", Root, "Pop out", 12f, togglePopout, corner: 6f,
-            accessory: true).Rect,
+        UIFactory.Place(UIFactory.CreateButton("PopOut", Root, "Pop out", 12f, togglePopout, radius: 6f,
+            outline: true).Rect,
             Width - 12 - SetWidth - 6 - SetWidth, 234, SetWidth, StatusHeight);
 
         UIFactory.CreateDivider(Root, 12, ListTop - 4, Width - 24);
@@ -195,9 +195,9 @@ internal sealed class TeleportPanel : Window
             _pendingTimers[name] = timer;
 
             UIFactory.Place(UIFactory.CreateButton("Deny", rect, "Deny", 12f, () => AutoTeleport.Deny(name),
-                corner: 6f, accessory: true).Rect, rowWidth - 64 - 6, 4, 64, StatusHeight);
+                radius: 6f, outline: true).Rect, rowWidth - 64 - 6, 4, 64, StatusHeight);
             UIFactory.ButtonRef accept = UIFactory.CreateButton("Accept", rect, "Accept", 12f,
-                () => AutoTeleport.AcceptManually(name), corner: 6f, accessory: true);
+                () => AutoTeleport.AcceptManually(name), radius: 6f, outline: true);
             UIFactory.Place(accept.Rect, rowWidth - 64 - 6 - 76 - 6, 4, 76, StatusHeight);
             accept.SetColors(Theme.Accent, Theme.AccentHover);
             _pendingRows.Add(rect);
@@ -300,13 +300,13 @@ internal sealed class TeleportPanel : Window
             () => _prompt.Show($"Remove {name}?",
                 $"This deletes your {name} teleport on the server (.stp rtp). Its slot frees up for a new one.",
                 "Remove", () => TeleportStore.Remove(name)),
-            corner: 6f, accessory: true);
+            radius: 6f, outline: true);
         UIFactory.Place(remove.Rect, x, 4, RemoveWidth, StatusHeight);
         remove.SetColors(Theme.Button, Theme.AccentHover);
         x -= HereWidth + 6;
 
         UIFactory.Place(UIFactory.CreateButton("Here", rect, "Here", 12f,
-                () => _prompt.Show($"Move {name} here?", $"This moves your {name} teleport to where you're standing now. Its old spot is lost.", "Move here", () => TeleportStore.ResetHere(name)), corner: 6f, accessory: true).Rect,
+                () => _prompt.Show($"Move {name} here?", $"This moves your {name} teleport to where you're standing now. Its old spot is lost.", "Move here", () => TeleportStore.ResetHere(name)), radius: 6f, outline: true).Rect,
             x, 4, HereWidth, StatusHeight);
         x = KeyAndGo(rect, name, x);
 
@@ -330,13 +330,13 @@ internal sealed class TeleportPanel : Window
     {
         x -= KeyWidth + 6;
         UIFactory.ButtonRef key = UIFactory.CreateButton("Hotkey", rect, string.Empty, 11f,
-            () => ToggleCapture(name), corner: 6f, accessory: true);
+            () => ToggleCapture(name), radius: 6f, outline: true);
         UIFactory.Place(key.Rect, x, 4, KeyWidth, StatusHeight);
         _keyButtons[name] = key;
 
         x -= GoWidth + 6;
         UIFactory.ButtonRef go = UIFactory.CreateButton("Go", rect, "Go", 12f,
-            () => TeleportStore.Teleport(name), corner: 6f, accessory: true);
+            () => TeleportStore.Teleport(name), radius: 6f, outline: true);
         UIFactory.Place(go.Rect, x, 4, GoWidth, StatusHeight);
         go.SetColors(Theme.Accent, Theme.AccentHover);
         return x;
@@ -351,7 +351,7 @@ internal sealed class TeleportPanel : Window
         // Pressing submit and clicking "Set here" both call SetHere.
         input = UIFactory.CreateInputField("Name", rect, "Empty slot: name a teleport...", 12f, _ => SetHere(input!), 24);
         UIFactory.Place(input!.GetComponent<RectTransform>(), 8, 3, rowWidth - 8 - SetWidth - 12, 24);
-        UIFactory.Place(UIFactory.CreateButton("Set", rect, "Set here", 12f, () => SetHere(input!), corner: 6f, accessory: true).Rect,
+        UIFactory.Place(UIFactory.CreateButton("Set", rect, "Set here", 12f, () => SetHere(input!), radius: 6f, outline: true).Rect,
             rowWidth - 6 - SetWidth, 4, SetWidth, StatusHeight);
         return rect;
     }

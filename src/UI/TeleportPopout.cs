@@ -44,7 +44,7 @@ internal sealed class TeleportPopout
             HeaderHeight);
 
         UIFactory.ButtonRef close = UIFactory.CreateButton("Close", _header, "x", 12f,
-            () => SetVisible(false), corner: 6f, accessory: true);
+            () => SetVisible(false), radius: 6f, outline: true);
         UIFactory.Place(close.Rect, Width - Pad * 2 - 24, 3, 20, HeaderHeight - 6);
         close.SetColors(Theme.TitleBg, Theme.AccentHover);
         _close = close.Rect;
@@ -128,7 +128,7 @@ internal sealed class TeleportPopout
     private float AddRow(string name, float y, bool global)
     {
         UIFactory.ButtonRef button = UIFactory.CreateButton(name, Root, name, 13f,
-            () => TeleportStore.Teleport(name), corner: 6f, accessory: true);
+            () => TeleportStore.Teleport(name), radius: 6f, outline: true);
         UIFactory.Place(button.Rect, Pad, y, Width - Pad * 2, RowHeight);
 
         var label = button.Label;

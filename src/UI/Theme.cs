@@ -4,6 +4,9 @@ using UnityEngine;
 
 namespace DragUI.UI;
 
+/// <summary>The preset accents, in <see cref="Theme.Palette"/>'s order; the config stores the names.</summary>
+internal enum AccentColor { Crimson, Ember, Gold, Emerald, Teal, Azure, Royal, Violet, Rose, Silver }
+
 /// <summary>
 /// The colours everything in the mod wears. The accent and its shades (title bars, borders, switched-on buttons, highlighted rows) come from
 /// <see cref="Settings.AccentColor"/>, or from a hex value in <see cref="Settings.CustomAccentColor"/> when that one parses.

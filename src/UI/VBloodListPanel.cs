@@ -227,7 +227,7 @@ internal sealed class VBloodListPanel : Window
             // Each row is isolated so one failing status can't stop the rest from updating.
             try
             {
-                var (statusText, color) = StatusFormat.Describe(VBloodTracker.Get(row.Info));
+                var (statusText, color) = StatusFormat.Describe(VBloodTracker.Get(row.Info), false);
                 row.Status.text = statusText;
                 row.Status.color = color;
                 TrackButtonStyle.Apply(row.Track, row.Info);
