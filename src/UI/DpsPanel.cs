@@ -95,7 +95,7 @@ internal sealed class DpsPanel : Window
               $"{ExperienceTracker.Format(fight.Damage)} damage · <b>{ExperienceTracker.Format(fight.Dps)} DPS</b>\n" +
               $"{fight.Hits} hits, {fight.Crits} crits");
 
-        var lines = fight == null ? [] : fight.Lines.Values.OrderByDescending(l => l.Damage).ToList();
+        var lines = fight?.Lines.Values.OrderByDescending(l => l.Damage).ToList() ?? [];
         for (int r = 0; r < Rows; r++)
         {
             var cells = _cells[r];
