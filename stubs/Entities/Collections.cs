@@ -14,7 +14,6 @@ namespace Unity.Collections
         public NativeArray(int length, Allocator allocator) => _items = new T[length];
 
         public int Length => _items.Length;
-        public bool IsCreated => _items != null;
 
         public T this[int index]
         {
@@ -22,7 +21,6 @@ namespace Unity.Collections
             set => _items[index] = value;
         }
 
-        public T[] ToArray() => (T[])_items.Clone();
         public void Dispose() => _items = null;
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
@@ -55,7 +53,6 @@ namespace Unity.Collections
         public FixedString64Bytes(string text) => _value = FixedText.Fit(text, 61);
 
         public string Value => _value ?? string.Empty;
-        public int Length => System.Text.Encoding.UTF8.GetByteCount(Value);
         public static implicit operator FixedString64Bytes(string text) => new(text);
         public override string ToString() => Value;
     }
@@ -67,7 +64,6 @@ namespace Unity.Collections
         public FixedString512Bytes(string text) => _value = FixedText.Fit(text, 509);
 
         public string Value => _value ?? string.Empty;
-        public int Length => System.Text.Encoding.UTF8.GetByteCount(Value);
         public static implicit operator FixedString512Bytes(string text) => new(text);
         public override string ToString() => Value;
     }

@@ -203,7 +203,6 @@ namespace Unity.Entities
 
         public NativeArray<Entity> ToEntityArray(Allocator allocator) => new(Matching().ToArray(), allocator);
         public bool IsEmptyIgnoreFilter => !Matching().Any();
-        public int CalculateEntityCount() => Matching().Count();
         public void Dispose() { }
     }
 
@@ -215,7 +214,6 @@ namespace Unity.Entities
         internal DynamicBuffer(List<T> items) => _items = items;
 
         public int Length => _items.Count;
-        public bool IsCreated => _items != null;
 
         public T this[int index]
         {
@@ -228,8 +226,6 @@ namespace Unity.Entities
             _items.Add(item);
             return _items.Count - 1;
         }
-
-        public void Clear() => _items.Clear();
 
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

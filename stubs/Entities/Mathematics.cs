@@ -14,8 +14,6 @@ namespace Unity.Mathematics
 
         public static float2 operator +(float2 a, float2 b) => new(a.x + b.x, a.y + b.y);
         public static float2 operator -(float2 a, float2 b) => new(a.x - b.x, a.y - b.y);
-        public static float2 operator *(float2 a, float s) => new(a.x * s, a.y * s);
-        public static float2 operator /(float2 a, float s) => new(a.x / s, a.y / s);
         public static bool operator ==(float2 a, float2 b) => a.Equals(b);
         public static bool operator !=(float2 a, float2 b) => !a.Equals(b);
 
@@ -40,8 +38,6 @@ namespace Unity.Mathematics
 
         public static float3 operator +(float3 a, float3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator *(float3 a, float s) => new(a.x * s, a.y * s, a.z * s);
-        public static float3 operator /(float3 a, float s) => new(a.x / s, a.y / s, a.z / s);
         public static bool operator ==(float3 a, float3 b) => a.Equals(b);
         public static bool operator !=(float3 a, float3 b) => !a.Equals(b);
 
@@ -53,14 +49,11 @@ namespace Unity.Mathematics
 
     public static class math
     {
-        public const float PI = MathF.PI;
-
         public static float length(float2 v) => MathF.Sqrt(v.x * v.x + v.y * v.y);
         public static float length(float3 v) => MathF.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
         public static float distance(float2 a, float2 b) => length(b - a);
         public static float distance(float3 a, float3 b) => length(b - a);
         public static float degrees(float radians) => radians * (180f / MathF.PI);
-        public static float radians(float degrees) => degrees * (MathF.PI / 180f);
         public static float atan2(float y, float x) => MathF.Atan2(y, x);
         public static float round(float x) => MathF.Round(x, MidpointRounding.ToEven);
     }

@@ -189,7 +189,7 @@ namespace ProjectM
     public struct ActivePassivesBuffer { public PrefabGUID PrefabGuid; }
 
     /// <summary>Buffer element: an unlocked passive.</summary>
-    public struct UnlockedPassivesBuffer { public PrefabGUID PrefabGuid; }
+    public struct UnlockedPassivesBuffer { }
 
     // --- combat text ---
 
