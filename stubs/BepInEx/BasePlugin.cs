@@ -6,9 +6,9 @@ using BepInEx.Logging;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPluginAttribute : Attribute
+    public sealed class BepInPlugin : Attribute
     {
-        public BepInPluginAttribute(string GUID, string Name, string Version)
+        public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
@@ -34,7 +34,7 @@ namespace BepInEx.Unity.IL2CPP
         /// <summary>Reads the plug-in's [BepInPlugin]: the log is named after it, the config file after its GUID.</summary>
         protected BasePlugin()
         {
-            var metadata = GetType().GetCustomAttribute<BepInPluginAttribute>()
+            var metadata = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException($"{GetType().Name} has no [BepInPlugin] attribute.");
             Log = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);

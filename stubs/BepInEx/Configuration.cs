@@ -23,14 +23,14 @@ namespace BepInEx.Configuration
             Description = description ?? new ConfigDescription(string.Empty);
         }
 
-        public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
-        public ConfigDescription Description { get; }
+        internal ConfigFile ConfigFile { get; }
+        internal string Section { get; }
+        internal string Key { get; }
+        internal Type SettingType { get; }
+        internal object DefaultValue { get; }
+        internal ConfigDescription Description { get; }
 
-        public abstract object BoxedValue { get; set; }
+        internal abstract object BoxedValue { get; set; }
 
         /// <summary>Enums by name, numbers in the invariant culture, booleans as true/false.</summary>
         internal string Serialize() => Serialize(BoxedValue);
@@ -90,7 +90,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue
+        internal override object BoxedValue
         {
             get => Value;
             set => Value = (T)value;
@@ -112,8 +112,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -182,7 +180,7 @@ namespace BepInEx.Configuration
 
         internal void OnEntryChanged()
         {
-            if (!_loading && SaveOnConfigSet) Save();
+            if (!_loading) Save();
         }
 
         private void Read()

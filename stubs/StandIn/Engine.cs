@@ -42,14 +42,19 @@ namespace StandIn
         /// <summary>Application.productName.</summary>
         public static string ProductName { get; set; } = "VRising";
 
-        /// <summary>Resets clock, input and objects, and creates EventSystem.current.</summary>
+        /// <summary>A fresh engine: objects left from an earlier start are destroyed (== null); clock, input, screen
+        /// (1920x1080) and product name are back to their defaults; EventSystem.current is created.</summary>
         public static void Start()
         {
+            foreach (var obj in Objects) obj.destroyed = true;
             Objects.Clear();
             Roots.Clear();
             PendingDestroys.Clear();
             Coroutines.Clear();
             Clock = 0;
+            ScreenWidth = 1920;
+            ScreenHeight = 1080;
+            ProductName = "VRising";
             Mouse = Vector2.zero;
             MouseHeld = MouseDownThisFrame = MouseUpThisFrame = false;
             KeysDown.Clear();

@@ -34,18 +34,13 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             _pixels = new Color32[width * height];
         }
 
         public int width { get; }
         public int height { get; }
-        public TextureFormat format { get; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
-
-        /// <summary>False once Apply was told to drop the readable copy.</summary>
-        public bool isReadable { get; private set; } = true;
 
         public void SetPixels32(Color32[] colors)
         {
@@ -53,16 +48,11 @@ namespace UnityEngine
             _pixels = (Color32[])colors.Clone();
         }
 
-        public Color32[] GetPixels32()
-        {
-            if (!isReadable) throw new InvalidOperationException($"Texture '{name}' is not readable.");
-            return (Color32[])_pixels.Clone();
-        }
+        /// <summary>Here the pixels stay readable after Apply.</summary>
+        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
 
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
-        {
-            if (makeNoLongerReadable) isReadable = false;
-        }
+        /// <summary>Nothing to upload here.</summary>
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public sealed class Sprite : Object
