@@ -12,7 +12,7 @@ namespace StandIn
         public static float FrameSeconds = 1f / 60f;
 
         // Objects, hierarchy, pending destroys and coroutines.
-        internal static readonly HashSet<UnityEngine.Object> Objects = new();
+        internal static readonly HashSet<UnityEngine.Object> Objects = new(ReferenceEqualityComparer.Instance);
         internal static readonly List<Transform> Roots = new();
         internal static readonly List<UnityEngine.Object> PendingDestroys = new();
         internal static readonly List<Coroutine> Coroutines = new();

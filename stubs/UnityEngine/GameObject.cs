@@ -25,7 +25,7 @@ namespace UnityEngine
 
         public bool activeSelf => _activeSelf;
 
-        public bool activeInHierarchy => _activeSelf && (_transform.parent is null || _transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => _activeSelf && (_transform._parent is null || _transform._parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => _activeSelf = value;
 

@@ -8,35 +8,23 @@ namespace UnityEngine
         internal Transform _parent;
         internal readonly List<Transform> _children = new();
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
-
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index) => _children[index];
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
-        /// <summary>Moves this object under parent, as its last child. worldPositionStays has no effect here:
-        /// the local layout values are kept.</summary>
+        /// <summary>Moves this object under parent, as its last child, keeping its local layout values (src only
+        /// passes worldPositionStays false; true is not modelled).</summary>
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             for (var p = parent; p is not null; p = p._parent)
                 if (ReferenceEquals(p, this)) throw new InvalidOperationException("A transform can't be its own ancestor.");
-            Siblings.Remove(this);
+            RemoveFrom(Siblings);
             _parent = parent;
             Siblings.Add(this);
         }
 
-        public int GetSiblingIndex() => Siblings.IndexOf(this);
+        public int GetSiblingIndex() => Siblings.FindIndex(t => ReferenceEquals(t, this));
 
         public void SetAsLastSibling()
         {
             var siblings = Siblings;
-            siblings.Remove(this);
+            RemoveFrom(siblings);
             siblings.Add(this);
         }
 
@@ -54,7 +42,7 @@ namespace UnityEngine
         {
             _parent = old._parent;
             var siblings = Siblings;
-            siblings[siblings.IndexOf(old)] = this;
+            siblings[old.GetSiblingIndex()] = this;
             foreach (var child in old._children)
             {
                 child._parent = this;
@@ -66,8 +54,14 @@ namespace UnityEngine
         /// <summary>Detaches this object from the hierarchy (it was destroyed).</summary>
         internal void Detach()
         {
-            Siblings.Remove(this);
+            RemoveFrom(Siblings);
             _parent = null;
+        }
+
+        private void RemoveFrom(List<Transform> siblings)
+        {
+            int index = siblings.FindIndex(t => ReferenceEquals(t, this));
+            if (index >= 0) siblings.RemoveAt(index);
         }
 
         /// <summary>Maps a point in this transform's local space to the parent's space.</summary>
