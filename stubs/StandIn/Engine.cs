@@ -31,8 +31,6 @@ namespace StandIn
         internal static readonly HashSet<KeyCode> KeysHeld = new();
         private static readonly List<bool> _queuedMouse = new();
         private static readonly HashSet<KeyCode> _queuedKeys = new();
-        private static bool _queuedEnter;
-        private static bool _enterThisFrame;
 
         // The click handler (Button or TMP_InputField object) under the last press.
         private static GameObject _pressed;
@@ -61,7 +59,6 @@ namespace StandIn
             KeysHeld.Clear();
             _queuedMouse.Clear();
             _queuedKeys.Clear();
-            _queuedEnter = _enterThisFrame = false;
             _pressed = null;
             EventSystem.current = new GameObject("EventSystem").AddComponent<EventSystem>();
         }
@@ -99,9 +96,6 @@ namespace StandIn
             KeysDown.UnionWith(_queuedKeys);
             KeysHeld.UnionWith(_queuedKeys);
             _queuedKeys.Clear();
-
-            _enterThisFrame = _queuedEnter;
-            _queuedEnter = false;
         }
 
         /// <summary>Steps every running coroutine once; finished ones and those whose object is gone are dropped.</summary>
@@ -128,9 +122,8 @@ namespace StandIn
                 _pressed = null;
                 if (released != null && released == pressed) Click(released);
             }
-            if (_enterThisFrame)
+            if (KeysDown.Contains(KeyCode.Return) || KeysDown.Contains(KeyCode.KeypadEnter))
             {
-                _enterThisFrame = false;
                 var field = FocusedField();
                 if (field != null) Guard(field.Enter);
             }
@@ -186,12 +179,8 @@ namespace StandIn
             foreach (char c in text) Guard(() => field.Type(c));
         }
 
-        /// <summary>Enter is down next frame; a focused single-line field submits then.</summary>
-        public static void PressEnter()
-        {
-            _queuedKeys.Add(KeyCode.Return);
-            _queuedEnter = true;
-        }
+        /// <summary>Enter (Return) is down next frame; a focused single-line field submits then.</summary>
+        public static void PressEnter() => PressKeys(KeyCode.Return);
 
         /// <summary>Centre in screen pixels of the active button labelled so (tags stripped, trimmed); the last in draw order wins.</summary>
         public static bool TryFindButton(string label, out Vector2 screenCenter)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's object model: Object (Unity-style null for destroyed objects), Component, Behaviour, MonoBehaviour.
+// Stand-in for UnityEngine's object model: Object (Unity-style null for destroyed objects), Component, Behaviour, MonoBehaviour with its coroutines, HideFlags.
 using System.Collections;
 using StandIn;
 

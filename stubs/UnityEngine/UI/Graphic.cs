@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's Graphic and Image: colour, raycast target and sprite settings (nothing is drawn).
+// Stand-in for UnityEngine.UI's Graphic, Image and RectMask2D: colour, raycast target, sprite settings and hit-test clipping (nothing is drawn).
 namespace UnityEngine.UI
 {
     public abstract class Graphic : MonoBehaviour
