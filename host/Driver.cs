@@ -35,7 +35,7 @@ public sealed class Driver
         session ??= new Guid(MD5.HashData(Encoding.UTF8.GetBytes(server))).ToString();
         Game.Start(server, session, character ?? "Vampire");
 
-        var type = typeof(DragUI.Plugin).Assembly.GetTypes()
+        var type = Assembly.Load("DragUI").GetTypes()
             .First(t => t.GetCustomAttribute<BepInPlugin>() != null);
         _plugin = (BasePlugin)Activator.CreateInstance(type, nonPublic: true)!;
         _plugin.Load();

@@ -39,7 +39,8 @@ internal class Plugin : BasePlugin
 
         // Patches are applied only after settings and alarms have loaded, so patched code never
         // sees them uninitialised.
-        _harmony = Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, "beldelix.DragUI");
+        _harmony = new Harmony("beldelix.DragUI");
+        _harmony.PatchAll(typeof(Plugin).Assembly);
 
         Services.Ticker.Start();
         Log.LogInfo($"{"DragUI"}[{"1.7.0"}] loaded; waiting for the client world.");
@@ -84,7 +85,7 @@ internal class Plugin : BasePlugin
     {
         // Patches are removed first so no patched hook runs against services that are being
         // stopped.
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
         _harmony = null;
         Services.Ticker.Stop();
         Services.AlarmSound.Stop();

@@ -3,6 +3,7 @@ using BepInEx.Unity.IL2CPP.Utils.Collections;
 using DragUI.Patches;
 using ProjectM.Physics;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace DragUI.Services;
 
