@@ -106,6 +106,7 @@ public sealed class Driver
         Frame();
         _plugin.Unload();
         Frame();
+        Console.WriteLine("host: plug-in unloaded.");
     }
 
     /// <summary>Plays one input line; false on `quit`.</summary>
