@@ -33,7 +33,8 @@ namespace StandIn
         {
             if (World != null) World.IsCreated = false;
             Server.Sent.Clear();
-            _serverStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            // The server's clock reads the real time now; the simulated clock runs on from earlier starts.
+            _serverStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - Engine.Clock;
 
             var world = new World("Client_World");
             World = world;
