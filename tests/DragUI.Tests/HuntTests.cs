@@ -109,6 +109,7 @@ public class HuntTests : HostTest, IDisposable
         D.Mouse(row.x - 315, row.y - 1); D.Down(); D.Up(); D.Wait(0.3);
         Assert.Equal(new[] { Alpha.ToString() }, File.ReadAllLines(Path.Combine(ServerDir(), "hunts.txt")));
         Assert.Contains("V Blood Hunt (1)", Lines());
+        Assert.Contains("1 hunting · tracking nothing", Lines());
 
         D.Click("Hunting"); D.Wait(0.3);
         Assert.Equal(2, Lines().Count(AlphaName.Equals)); // the HUD row and the list row
@@ -119,7 +120,7 @@ public class HuntTests : HostTest, IDisposable
         Restart();
         Assert.Contains("V Blood Hunt (1)", Lines());
         Assert.Equal(AlphaName, Lines()[Array.IndexOf(Lines(), "V Blood Hunt (1)") + 2]);
-        D.Key("F8");
+        D.Mouse(362, 840); D.Down(); D.Up(); // the gear on the HUD's header
         D.Click("Clear hunts"); D.Wait(0.3);
         Assert.Empty(File.ReadAllLines(Path.Combine(ServerDir(), "hunts.txt")));
         Assert.Contains("V Blood Hunt", Lines());
@@ -130,6 +131,7 @@ public class HuntTests : HostTest, IDisposable
     public void Hud_CountRowsCollapseAndTrackButton()
     {
         Setup("", Alpha, Errol);
+        File.AppendAllLines(Path.Combine(ServerDir(), "hunts.txt"), ["junk", "12345"]); // skipped: not a catalog guid
         Start();
         Assert.Contains("V Blood Hunt (2)", Lines());
         Assert.Equal("Not listed", Status(AlphaName));
@@ -178,6 +180,45 @@ public class HuntTests : HostTest, IDisposable
     }
 
     [Fact]
+    public void Tracking_BossKilledOutOfView_DropsOffList_GhostMatchedByPlace_BadGhostTimeIgnored()
+    {
+        Setup("[Tracking]\nPollSeconds = 2\nFallbackRespawnSeconds = 60\n", Alpha, Errol);
+        Start();
+        var alpha = Game.SpawnVBlood(Alpha, new float3(0, 0, 500));
+        var errol = Game.SpawnVBlood(Errol, new float3(1500, 0, 0));
+        D.Wait(3);
+        Em.DestroyEntity(alpha);
+        D.Wait(5);
+        Assert.Matches(@"^~0:5\d · 500m N$", Status(AlphaName));
+
+        var ghost = AddBuff(Entity.Null, new VbloodGhostBuff_Shared { DestroyTime = ServerNow + 100 });
+        Em.AddComponentData(ghost, new Unity.Transforms.LocalToWorld { Position = new float3(10, 0, 510) });
+        AddBuff(errol, new VbloodGhostBuff_Shared { DestroyTime = ServerNow + 5 * 3600 });
+        D.Wait(5);
+        Assert.Matches(@"^1:3\d · 500m N$", Status(AlphaName));
+        Assert.Equal("1.5km E", Status(ErrolName));
+    }
+
+    [Fact]
+    public void RespawnTimes_OldFileDiscarded_ImplausibleMeasurementNotKept()
+    {
+        Setup("[Tracking]\nFallbackRespawnSeconds = 60\n", Alpha);
+        var times = Path.Combine(ServerDir(), "respawn-times.txt");
+        File.WriteAllText(times, $"{Alpha}=120\n");
+        Start();
+        Assert.False(File.Exists(times));
+        var alpha = Game.SpawnVBlood(Alpha, new float3(0, 0, 10));
+        D.Wait(1);
+        SetDead(alpha, true, ServerNow);
+        D.Wait(5);
+        Assert.Matches(@"^~0:5\d · here$", Status(AlphaName));
+        AddBuff(alpha, new VbloodGhostBuff_Shared { DestroyTime = ServerNow + 15 });
+        D.Wait(1);
+        Assert.Matches(@"^0:1\d · here$", Status(AlphaName));
+        Assert.False(File.Exists(times));
+    }
+
+    [Fact]
     public void Tracking_GhostGivesExactCountdown_MeasurementSavedAndUsedNextStart()
     {
         Setup("[Tracking]\nFallbackRespawnSeconds = 60\n", Alpha);
@@ -202,15 +243,16 @@ public class HuntTests : HostTest, IDisposable
     [Fact]
     public void ChatKills_MarkDead_RepeatTwoBossesPrimalAndNoKillWordIgnored_ExtraWordCounts()
     {
-        Setup("[Chat]\nExtraChatKillWords = rekt\n", Alpha, Errol, Keely);
+        Setup("[Chat]\nExtraChatKillWords = rekt\n[Debug]\nDiagnostics = true\n", Alpha, Errol, Keely);
         Start();
         D.Server("Alpha the White Wolf has been slain by Bob");
         D.Wait(5);
         var first = Status(AlphaName);
-        Assert.Matches(@"^~9:5\d$", first);
+        Assert.Matches(@"^~9:\d\d$", first); // 600 s less the line's age on the wall clock
         D.Server("Alpha the White Wolf has been slain by Bob");
         Assert.Equal(first, Status(AlphaName));
         Assert.Single(Regex.Matches(Output, "Alpha the White Wolf died"));
+        Assert.DoesNotContain("matches a death we already have", Output); // dropped as a repeat before that
 
         D.Server("Errol the Stonebreaker and Keely the Frost Archer were slain by Bob");
         D.Server("Primal Errol the Stonebreaker has been slain by Bob");
@@ -221,7 +263,37 @@ public class HuntTests : HostTest, IDisposable
 
         D.Server("Bob rekt Keely the Frost Archer");
         D.Wait(5);
-        Assert.Matches(@"^~9:5\d$", Status(KeelyName));
+        Assert.Matches(@"^~9:\d\d$", Status(KeelyName));
+    }
+
+    [Fact]
+    public void ChatKills_ShortNameCounts_OtherChannelIgnored()
+    {
+        Setup("", Alpha, Errol);
+        Start();
+        Game.ServerSays("Bob killed Errol the Stonebreaker", ServerChatMessageType.Global);
+        D.Server("The White Wolf was defeated by Bob");
+        D.Wait(1);
+        Assert.Equal("Not listed", Status(ErrolName));
+        Assert.Matches(@"^~(10:00|9:\d\d)$", Status(AlphaName));
+    }
+
+    [Fact]
+    public void TrackRequest_PendingEndsAfterFourSeconds_BuffGoneUntracks()
+    {
+        Setup("", Alpha);
+        Start();
+        D.Click("Track");
+        D.Wait(1);
+        Assert.Contains("...", Lines());
+        D.Wait(4);
+        Assert.Contains("Track", Lines());
+        var buff = AddBuff(Game.LocalCharacter, new Script_BloodAltar_TrackVBloodUnit_Shared { TrackedUnit = new PrefabGUID(Alpha) });
+        D.Wait(1);
+        Assert.Contains("Tracked", Lines());
+        Em.DestroyEntity(buff);
+        D.Wait(1);
+        Assert.Contains("Track", Lines());
     }
 
     [Fact]
@@ -232,6 +304,7 @@ public class HuntTests : HostTest, IDisposable
         Game.ClearSent();
         Game.SpawnVBlood(Alpha, new float3(0, 0, 900));
         Game.SpawnVBlood(Errol, new float3(200, 0, 0));
+        Game.SpawnVBlood(Keely, new float3(50, 0, 0)); // nearer, but not hunted
         D.Wait(1);
         Assert.Equal(new[] { Errol }, TrackRequests());
     }
