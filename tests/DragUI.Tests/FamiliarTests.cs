@@ -148,6 +148,7 @@ public class FamiliarTests : HostTest
         Assert.Equal(new[] { ".fam sb \"Alpha\"" }, Commands);
 
         Host.Click("x");
+        Host.Wait(0.1);
         Assert.DoesNotContain("Alpha", Shown);
         Assert.Equal("", Saved("familiars.txt").Trim());
     }
@@ -194,6 +195,7 @@ public class FamiliarTests : HostTest
         Replies(Selected("box2"));
         Replies(Header("box2"), AlphaEntry);
         Replies(Selected("box1"));
+        Host.Wait(0.3);
 
         Assert.Equal(new[] { ".fam l", ".fam boxes", ".fam cb \"box1\"", ".fam l", ".fam cb \"box2\"", ".fam l", ".fam cb \"box1\"" }, Commands);
         Assert.DoesNotContain("chat:", Output);
