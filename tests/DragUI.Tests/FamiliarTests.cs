@@ -48,14 +48,19 @@ public class FamiliarTests : HostTest
         Game.ClearSent();
     }
 
-    /// <summary>Clicks into the name field (left of the Summon button), types and presses Enter.</summary>
-    private void TypeAndEnter(string name)
+    /// <summary>Clicks into the name field (left of the Summon button) and types.</summary>
+    private void TypeName(string name)
     {
         Assert.True(Engine.TryFindButton("Summon", out var summon));
         Host.Mouse(summon.x - 202, summon.y);
         Host.Down();
         Host.Up();
         Host.Type(name);
+    }
+
+    private void TypeAndEnter(string name)
+    {
+        TypeName(name);
         Host.Enter();
         Host.Wait(0.1);
     }
@@ -167,6 +172,10 @@ public class FamiliarTests : HostTest
         Assert.DoesNotContain("Press a key", Shown);
 
         Host.Click("F5");
+        Host.Click("Saved");
+        Assert.DoesNotContain("Press a key", Shown);
+
+        Host.Click("F5");
         Host.Key("F8");
         Host.Wait(0.3);
         Assert.Contains("F8 is already the V Blood list key. Pick another key.", Shown);
@@ -217,6 +226,9 @@ public class FamiliarTests : HostTest
             again.Wait(0.5);
             Assert.Empty(Commands);
             Assert.Contains("Lv 10  ·  box1", again.Show());
+            again.Click("Refresh");
+            again.Wait(0.1);
+            Assert.Equal(new[] { ".fam l" }, Commands);
         }
         finally { again.Quit(); }
     }
@@ -225,11 +237,13 @@ public class FamiliarTests : HostTest
     public void ListAllGivesUpOnSilence()
     {
         Open();
+        Host.Server("New unit unlocked: <color=green>Rat</color>");
         Host.Click("List All");
         Host.Wait(4.2);
         Assert.Equal(new[] { ".fam l", ".fam boxes" }, Commands);
         Host.Wait(4.2);
         Assert.Contains("No familiar boxes found.", Shown);
+        Assert.False(File.Exists(Path.Combine(ServerDir, "familiar-list.txt")));
     }
 
     [Fact]
@@ -281,5 +295,151 @@ public class FamiliarTests : HostTest
             "fam\twolves\t1\t45\t2\t0\tAlpha the White Wolf", "fam\twolves\t2\t1\t0\t0\tRat", "fam\tbox3\t1\t10\t0\t1\tBat",
         }, File.ReadAllLines(Path.Combine(ServerDir, "familiar-list.txt")).Skip(2));
         Assert.Contains("Lv 1  ·  wolves", Shown);
+    }
+
+    [Fact]
+    public void RefusedOrMissingToggleFallsBackToTheOtherCommand()
+    {
+        Open();
+        TypeAndEnter("Alpha");
+        Host.Server("Can't unbind familiar right now! (dismissed)");
+        Host.Wait(0.1);
+        Host.Server("Familiar enabled!");
+        Host.Wait(0.1);
+        Assert.Equal(new[] { ".fam sb \"Alpha\"", ".fam t", ".fam sb \"Alpha\"" }, Commands);
+
+        Host.Server("Alpha Wolf bound!");
+        Host.Wait(1.6);
+        Game.ClearSent();
+        TypeAndEnter("Alpha");
+        Host.Server("Couldn't find active familiar to toggle.");
+        Host.Wait(0.1);
+        Assert.Equal(new[] { ".fam t", ".fam sb \"Alpha\"" }, Commands);
+    }
+
+    [Fact]
+    public void QueuedBindExpires()
+    {
+        Open();
+        TypeAndEnter("Alpha");
+        Host.Server("Alpha Wolf bound!");
+        Host.Server("Familiar disabled!");
+        Host.Wait(1.6);
+        TypeAndEnter("Bat");
+        Host.Wait(5.1);
+        Host.Server("Familiar enabled!");
+        Host.Wait(0.1);
+        Assert.Equal(new[] { ".fam sb \"Alpha\"", ".fam t" }, Commands);
+    }
+
+    [Fact]
+    public void TypedNameIsCleanedAndThrottled()
+    {
+        Open();
+        TypeAndEnter("  Big   \"Wolf\" ");
+        TypeName("Bat");
+        Host.Click("Summon");
+        Host.Wait(0.3);
+        Assert.Equal(new[] { ".fam sb \"Big Wolf\"" }, Commands);
+        Assert.Contains("Too fast - wait a moment.", Shown);
+        Assert.Contains("Bat", Shown);
+    }
+
+    [Fact]
+    public void HotkeysNeedTheirModifiersAndMoveToTheNewHolder()
+    {
+        Seed("familiars.txt", "Alpha\tCtrl+K", "Bat\tCtrl+K", "Rat\tNum3");
+        Open();
+        Assert.Single(Shown, "Ctrl+K");
+        Host.Key("K");
+        Host.Wait(0.1);
+        Assert.Empty(Commands);
+        Host.Key("Keypad3");
+        Host.Wait(0.1);
+        Assert.Equal(new[] { ".fam sb \"Rat\"" }, Commands);
+
+        Host.Click("+ key");
+        Host.Key("Ctrl+K");
+        Assert.Equal(new[] { "Alpha", "Bat\tCtrl+K", "Rat\tNum3" }, File.ReadAllLines(Path.Combine(ServerDir, "familiars.txt")));
+    }
+
+    [Fact]
+    public void ListAllCountsMissedBoxesAndReadsShiny()
+    {
+        Open();
+        Host.Click("List All");
+        Host.Wait(0.1);
+        Replies(Header("box1"));
+        Replies("Familiar Boxes:", "<color=white>box1</color>, <color=white>box2</color>");
+        Replies(Selected("box1"));
+        Replies(Header("box1"), "<color=yellow>1</color>| <color=green>Bat</color><color=#FFD700>*</color> [<color=white>10</color>]");
+        Replies(Selected("box2"));
+        Replies(Header("box1"), BatEntry);
+        Replies(Selected("box1"));
+        Host.Wait(0.3);
+
+        Assert.Contains("1 familiar in 2 boxes, read just now. Couldn't read 1 of 2 boxes. Refresh to try again.", Shown);
+        Assert.Contains("fam\tbox1\t1\t10\t0\t1\tBat", Saved("familiar-list.txt"));
+        Assert.DoesNotContain("chat:", Output);
+        Host.Server(BatEntry);
+        Assert.Contains("chat: " + BatEntry, Output);
+    }
+
+    [Fact]
+    public void DeleteFindsARenumberedFamiliarAndNeedsTheConfirmation()
+    {
+        Seed("familiar-list.txt", Catalog);
+        Open();
+        Host.Click("List All");
+        Host.Click("Delete");
+        Host.Click("Sure?");
+        Host.Wait(0.1);
+        Replies(Header("box1"));
+        Replies(Selected("box2"));
+        Replies(Header("box2"), "<color=yellow>1</color>| <color=green>Rat</color> [<color=white>3</color>]", AlphaEntry.Replace(">1<", ">2<"));
+        Host.Wait(4.1);
+        Replies(Selected("box1"));
+        Host.Wait(0.3);
+
+        Assert.Equal(new[] { ".fam l", ".fam cb \"box2\"", ".fam l", ".fam r 2", ".fam cb \"box1\"" }, Commands);
+        Assert.Contains("Bloodcraft didn't confirm deleting Alpha the White Wolf.", string.Join("\n", Shown));
+        Assert.Contains("Alpha the White Wolf", Saved("familiar-list.txt"));
+    }
+
+    [Fact]
+    public void DeleteOfAFamiliarNoLongerThereRemovesNothing()
+    {
+        Seed("familiar-list.txt", Catalog);
+        Open();
+        Host.Click("List All");
+        Host.Click("Delete");
+        Host.Click("Sure?");
+        Host.Wait(0.1);
+        Replies(Header("box1"));
+        Replies(Selected("box2"));
+        Replies(Header("box2"));
+        Replies(Selected("box1"));
+        Host.Wait(0.3);
+
+        Assert.Equal(new[] { ".fam l", ".fam cb \"box2\"", ".fam l", ".fam cb \"box1\"" }, Commands);
+        Assert.Contains("Didn't delete Alpha the White Wolf: it's not in box2 any more. List All again.", string.Join("\n", Shown));
+    }
+
+    [Fact]
+    public void UnlocksFillANewBoxAndRemovalsRenumber()
+    {
+        Seed("familiar-list.txt", new[] { "read\t2024-01-01T00:00:00.0000000Z" }
+            .Concat(Enumerable.Range(1, 10).Select(n => $"fam\tbox1\t{n}\t{n}\t0\t0\tF{n}")).ToArray());
+        Open();
+        Host.Server("New unit unlocked: <color=green>Bat</color>");
+        Host.Server("New <color=#00FFFF>shiny</color> unit unlocked: <color=green>Rat</color>");
+        Host.Server("<color=green>F3</color> removed from <color=white>box1</color>.");
+        Host.Wait(0.1);
+
+        var saved = Saved("familiar-list.txt");
+        Assert.Contains("fam\tbox2\t1\t1\t0\t0\tBat", saved);
+        Assert.Contains("fam\tbox2\t2\t1\t0\t1\tRat", saved);
+        Assert.Contains("fam\tbox1\t9\t10\t0\t0\tF10", saved);
+        Assert.DoesNotContain("F3", saved);
     }
 }
