@@ -256,4 +256,56 @@ public sealed class TeleportTests : HostTest
         Assert.Equal(1, Sent(".stp tpa Alice"));
         Assert.Contains("Accept TP: Carol", Host.Show());
     }
+
+    [Fact]
+    public void A_name_already_listed_and_a_second_listing_in_flight_are_refused_before_sending()
+    {
+        OpenWindow("Home");
+        Assert.True(Engine.TryFindButton("Set here", out var set));
+        Host.Mouse(set.x - 200, set.y);
+        Host.Down();
+        Host.Up();
+        Host.Type("home");
+        Host.Enter();
+        Host.Wait(0.3);
+        Assert.DoesNotContain("sent: ChatMessageEvent .stp stp", Output);
+        Assert.Contains("You already have a teleport called home.", Host.Show());
+
+        Host.Click("Refresh");
+        Host.Click("Refresh");
+        Assert.Equal(2, Sent(".stp ltp"));
+    }
+
+    [Fact]
+    public void A_key_taken_by_another_teleport_moves_and_Backspace_clears_it()
+    {
+        OpenWindow("Home", "Global", "Castle");
+        Host.Click("+ key");
+        Host.Key("F5");
+        Host.Click("+ key");
+        Host.Key("F5");
+        Host.Key("F5");
+        Assert.Equal(1, Sent(".stp tp Home"));
+        Assert.Equal(0, Sent(".stp tp Castle"));
+
+        Host.Click("F5");
+        Host.Key("Backspace");
+        Host.Key("F5");
+        Assert.Equal(1, Sent(".stp tp Home"));
+    }
+
+    [Fact]
+    public void Turning_auto_accept_on_accepts_what_waits_and_quick_answers_send_once()
+    {
+        OpenWindow();
+        Host.Server(Request);
+        Host.Wait(0.3);
+        Host.Click("Accept");
+        Host.Click("Deny");
+        Assert.Equal(1, Sent(".stp tpa Alice"));
+        Assert.Equal(0, Sent(".stp tpd Alice"));
+
+        Host.Click("Off");
+        Assert.Equal(2, Sent(".stp tpa Alice"));
+    }
 }
