@@ -36,8 +36,11 @@ public sealed class BossAlarmTests : HostTest, IDisposable
 
     private static string Minutes(TimeSpan span) => span.TotalMinutes.ToString("0.####", CultureInfo.InvariantCulture);
 
-    /// <summary>A spawn one to two minutes away and the lead that opens its alarm window a few seconds from now.</summary>
-    private static (DateTime Spawn, string Lead) SpawnSoon(double secondsToAlarm = 5)
+    /// <summary>
+    /// A spawn one to two minutes away and the lead that opens its alarm window some seconds from now, after the
+    /// host has started (a first start in a process can take several seconds).
+    /// </summary>
+    private static (DateTime Spawn, string Lead) SpawnSoon(double secondsToAlarm = 12)
     {
         var now = DateTime.Now;
         var spawn = now.Date.AddHours(now.Hour).AddMinutes(now.Minute + 2);
@@ -156,7 +159,7 @@ public sealed class BossAlarmTests : HostTest, IDisposable
     {
         var now = DateTime.Now;
         var spawn = now.AddSeconds(-30).Date.AddHours(now.AddSeconds(-30).Hour).AddMinutes(now.AddSeconds(-30).Minute);
-        var gone = now.AddSeconds(5);
+        var gone = now.AddSeconds(15);
         Schedule($"{spawn:HH:mm} | Prime Colossus | .stp tp prime");
         Settings($"Enabled = true\nButtonMinutes = {Minutes(gone - spawn)}");
         Start(Solrotix);
@@ -226,5 +229,39 @@ public sealed class BossAlarmTests : HostTest, IDisposable
         Host.Wait(0.1);
         Assert.DoesNotContain("Accept TP", Host.Show());
         Assert.DoesNotContain("TP Apex", Host.Show());
+    }
+
+    /// <summary>Whether the bar's notice button changes colour from frame to frame.</summary>
+    private bool NoticeFlashing()
+    {
+        var button = UnityEngine.Resources.FindObjectsOfTypeAll(Il2CppInterop.Runtime.Il2CppType.Of<UnityEngine.UI.Button>())
+            .Cast<UnityEngine.UI.Button>().Single(b => b.gameObject.name == "Notice" && b.gameObject.activeInHierarchy);
+        var colours = new HashSet<UnityEngine.Color>();
+        for (var i = 0; i < 3; i++)
+        {
+            colours.Add(button.colors.normalColor);
+            Host.Wait(0.03);
+        }
+        return colours.Count > 1;
+    }
+
+    [Fact]
+    public void The_notice_flashes_for_FlashMinutes_and_goes_when_the_alarm_is_switched_off()
+    {
+        var (spawn, lead) = SpawnSoon();
+        var warn = spawn.AddMinutes(-double.Parse(lead, CultureInfo.InvariantCulture));
+        Schedule($"{spawn:HH:mm} | Apex Judgement | .stp tp apex");
+        Settings($"Enabled = true\nFlashMinutes = 0.05\nLeadMinutes = {lead}");
+        Start(Solrotix);
+        WaitUntil(warn);
+        Assert.True(NoticeFlashing());
+        WaitUntil(warn.AddSeconds(3));
+        Assert.False(NoticeFlashing());
+
+        OpenSolrotixWindow();
+        Host.Click("On");
+        Host.Wait(0.3);
+        Assert.DoesNotContain("TP Apex", Host.Show());
+        Assert.Contains("Alarm off.", Host.Show());
     }
 }
