@@ -124,4 +124,67 @@ public class UiTests : HostTest
         Host.Frame();
         Assert.False(Highlighted("Settings"));
     }
+
+    [Fact]
+    public void DraggingATitleBarMovesTheWindowSavesItAndKeepsItOnScreen()
+    {
+        Start();
+        Host.Click("Settings");
+        Host.Click("Theme");
+        var theme = (Window)Field("_theme");
+        // The Theme window (420 wide) is centred at (960, 620); its title bar spans y 740..776.
+        Host.Mouse(850, 757);
+        Host.Down();
+        Host.Mouse(852, 758);              // under 4 px: still a press
+        Assert.Equal(new Vector2(0, 80), theme.Root.anchoredPosition);
+        Host.Mouse(950, 707);
+        Assert.Equal(new Vector2(100, 30), theme.Root.anchoredPosition);
+        Host.Up();
+        Assert.Contains("ThemePanelX = 100", Cfg);
+        Assert.Contains("ThemePanelY = 30", Cfg);
+
+        Host.Down();
+        Host.Mouse(3000, 707);             // far past the right edge
+        Host.Up();
+        Assert.Equal(750, theme.Root.anchoredPosition.x); // right edge on the screen's: 960 + 750 + 210
+        Assert.Contains("ThemePanelX = 750", Cfg);
+    }
+
+    [Fact]
+    public void ClickingTheGripSwitchesBetweenRowAndColumn()
+    {
+        Start();
+        var bar = (ControlBar)Field("_bar");
+        Assert.Equal(688, bar.Width);      // one row: seven buttons and six gaps
+        Host.Mouse(30, 886);               // the grip, at the bar's left end
+        Host.Down();
+        Host.Up();
+        Assert.Equal(104, bar.Width);      // one column: the widest button
+        Assert.Contains("BarWidth = 104", Cfg);
+        Host.Down();
+        Host.Up();
+        Assert.Equal(688, bar.Width);
+        Assert.Contains("BarWidth = 0", Cfg);
+    }
+
+    [Fact]
+    public void TheResizeHandleChangesTheBarsWidth()
+    {
+        Start();
+        var bar = (ControlBar)Field("_bar");
+        Host.Mouse(744, 886);              // the handle, at the bar's right end
+        Host.Down();
+        Host.Mouse(544, 886);
+        Host.Up();
+        Assert.Equal(488, bar.Width);
+        Assert.Contains("BarWidth = 488", Cfg);
+    }
+
+    [Fact]
+    public void UIScaleScalesTheCanvas()
+    {
+        WriteCfg("[General]\nUIScale = 1.5\n");
+        Start();
+        Assert.Equal(1.5f, ((Canvas)Field("_canvas")).scaleFactor, 3);
+    }
 }
