@@ -187,4 +187,115 @@ public class UiTests : HostTest
         Start();
         Assert.Equal(1.5f, ((Canvas)Field("_canvas")).scaleFactor, 3);
     }
+
+    /// <summary>Opens the Theme window and clicks into its hex field (left of Use, 213 px below the window's top).</summary>
+    private void FocusHexField()
+    {
+        Host.Click("Settings");
+        Host.Click("Theme");
+        Host.Mouse(839, 552);
+        Host.Down();
+        Host.Up();
+        Host.Frame();
+    }
+
+    [Fact]
+    public void TheListKeyTogglesTheListExceptWhileTyping()
+    {
+        WriteCfg("[General]\nToggleListKey = F7\n");
+        Start();
+        Host.Key("F7");
+        Assert.True(Visible("_list"));
+        Host.Key("F7");
+        Assert.False(Visible("_list"));
+        FocusHexField();
+        Assert.True(UIManager.TypingInUI);
+        Host.Key("F7");
+        Assert.False(Visible("_list"));
+    }
+
+    [Fact]
+    public void ASwatchStoresTheAccentAndRebuildsWithTheOpenWindowsReopened()
+    {
+        Start();
+        Host.Click("Teleport");
+        Host.Click("Settings");
+        Host.Click("Theme");
+        var before = Field("_theme");
+        Host.Click("Emerald");
+        Host.Frame();
+        Assert.Contains("AccentColor = Emerald", Cfg);
+        Assert.NotSame(before, Field("_theme"));
+        Assert.True(Visible("_theme"));
+        Assert.True(Visible("_teleports"));
+        Assert.False(Visible("_familiars"));
+        Assert.Equal(Theme.Palette[AccentColor.Emerald].ToString(), Theme.Accent.ToString());
+        Assert.Equal(Theme.Accent, Button("Teleport").Button.colors.normalColor);
+    }
+
+    [Fact]
+    public void TheHexFieldRefusesABadColourAndUsesAGoodOne()
+    {
+        Start();
+        FocusHexField();
+        Host.Type("zz");
+        Host.Click("Use");
+        Host.Wait(0.3);
+        Assert.Contains("'zz' isn't a hex colour", Host.Show());
+        Assert.Contains("CustomAccentColor = \n", Cfg.ReplaceLineEndings("\n"));
+        var before = Field("_theme");
+
+        ((TMPro.TMP_InputField)Field("_custom", before)).text = string.Empty;
+        Host.Mouse(839, 552);
+        Host.Down();
+        Host.Up();
+        Host.Type("#3A7BD5");
+        Host.Click("Use");
+        Host.Frame();
+        Assert.Contains("CustomAccentColor = #3A7BD5", Cfg);
+        Assert.NotSame(before, Field("_theme"));
+        Assert.True(Visible("_theme"));
+        Theme.TryParseHex("#3A7BD5", out var custom);
+        Assert.Equal(custom.ToString(), Theme.Accent.ToString());
+    }
+
+    [Fact]
+    public void APressOverAWindowCancelsTheCastAndOneOverEmptyScreenDoesNot()
+    {
+        Start();
+        var em = Game.World.EntityManager;
+        var queued = new EntityAbilityInput { QueuedCastGroup = em.CreateEntity() };
+        em.SetComponentData(Game.LocalCharacter, queued);
+        Host.Mouse(1500, 200);
+        Host.Down();
+        Assert.Equal(queued, em.GetComponentData<EntityAbilityInput>(Game.LocalCharacter));
+        Host.Up();
+
+        Host.Click("Settings");
+        Host.Click("Theme");
+        em.SetComponentData(Game.LocalCharacter, queued);
+        Host.Mouse(1100, 552);             // inside the Theme window, right of Use
+        Host.Down();
+        var state = em.GetComponentData<EntityAbilityInput>(Game.LocalCharacter);
+        Assert.True(state.Interrupt);
+        Assert.Equal(Unity.Entities.Entity.Null, state.QueuedCastGroup);
+    }
+
+    [Fact]
+    public void TypingInAFieldLocksTheGamesKeysUntilShortlyAfterTheFocusLeaves()
+    {
+        Start();
+        var inputs = Game.World.GetExistingSystemManaged<InputActionSystem>();
+        FocusHexField();
+        var context = (IInputContext)typeof(DragUI.Patches.TypingLock).GetField("_context", Private)!.GetValue(null)!;
+        Assert.IsType<ProjectM.UI.ClientChatSystem.ChatFocusedInputContext>(context);
+        Assert.True(inputs.IsContextRegistered(context));
+        Host.Mouse(1500, 200);             // a press elsewhere takes the focus away
+        Host.Down();
+        Host.Up();
+        Host.Wait(0.1);
+        Assert.True(inputs.IsContextRegistered(context));
+        Host.Wait(0.15);
+        Assert.False(inputs.IsContextRegistered(context));
+    }
 }
