@@ -151,6 +151,22 @@ public class UiTests : HostTest
     }
 
     [Fact]
+    public void ADragOfTheTrackersHeaderIsNotAlsoAClickOnIt()
+    {
+        Start();
+        Host.Mouse(182, 840);              // the tracker's header (a button that collapses it)
+        Host.Down();
+        Host.Mouse(282, 740);
+        Host.Up();
+        Assert.Contains("HudX = 116", Cfg);
+        Assert.Contains("HudY = -320", Cfg);
+        Assert.Contains("HudCollapsed = false", Cfg);
+        Host.Down();
+        Host.Up();
+        Assert.Contains("HudCollapsed = true", Cfg);
+    }
+
+    [Fact]
     public void ClickingTheGripSwitchesBetweenRowAndColumn()
     {
         Start();
@@ -181,11 +197,18 @@ public class UiTests : HostTest
     }
 
     [Fact]
-    public void UIScaleScalesTheCanvas()
+    public void UIScaleScalesTheCanvasAndDragsMoveInItsUnits()
     {
         WriteCfg("[General]\nUIScale = 1.5\n");
         Start();
         Assert.Equal(1.5f, ((Canvas)Field("_canvas")).scaleFactor, 3);
+        Host.Click("Settings");
+        Host.Click("Theme");
+        Host.Mouse(800, 866);              // the title bar, now 1.5 times as far from the centre
+        Host.Down();
+        Host.Mouse(950, 866);
+        Host.Up();
+        Assert.Contains("ThemePanelX = 100", Cfg);
     }
 
     /// <summary>Opens the Theme window and clicks into its hex field (left of Use, 213 px below the window's top).</summary>
@@ -257,6 +280,11 @@ public class UiTests : HostTest
         Assert.True(Visible("_theme"));
         Theme.TryParseHex("#3A7BD5", out var custom);
         Assert.Equal(custom.ToString(), Theme.Accent.ToString());
+
+        Host.Click("Rose");                // a swatch drops the custom colour
+        Host.Frame();
+        Assert.Contains("CustomAccentColor = \n", Cfg.ReplaceLineEndings("\n"));
+        Assert.Equal(Theme.Palette[AccentColor.Rose].ToString(), Theme.Accent.ToString());
     }
 
     [Fact]
