@@ -326,4 +326,18 @@ public class UiTests : HostTest
         Host.Wait(0.15);
         Assert.False(inputs.IsContextRegistered(context));
     }
+
+    [Fact]
+    public void BothGuardsStayOffWhenTheirSettingsAreOff()
+    {
+        WriteCfg("[General]\nBlockClicksOverUI = false\nLockKeysWhileTyping = false\n");
+        Start();
+        var em = Game.World.EntityManager;
+        var queued = new EntityAbilityInput { QueuedCastGroup = em.CreateEntity() };
+        em.SetComponentData(Game.LocalCharacter, queued);
+        FocusHexField();                   // presses over the bar and the Theme window
+        Assert.Equal(queued, em.GetComponentData<EntityAbilityInput>(Game.LocalCharacter));
+        Assert.True(UIManager.TypingInUI);
+        Assert.False(DragUI.Patches.TypingLock.Active);
+    }
 }
