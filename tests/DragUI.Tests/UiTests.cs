@@ -34,7 +34,7 @@ public class UiTests : HostTest
 
     private void WriteCfg(string text) => File.WriteAllText(Path.Combine(Folder, "beldelix.DragUI.cfg"), text);
 
-    private bool MenuOpen => ((RectTransform?)Field("_bar").GetType().GetProperty("OpenMenu")!.GetValue(Field("_bar"))) != null;
+    private static bool MenuOpen => ((ControlBar)Field("_bar")).OpenMenu != null;
 
     [Theory]
     [InlineData(null, "Tracker", "_hud")]
