@@ -40,8 +40,9 @@ namespace StandIn
         /// <summary>Application.productName.</summary>
         public static string ProductName { get; set; } = "VRising";
 
-        /// <summary>A fresh engine: objects left from an earlier start are destroyed (== null); clock, input, screen
-        /// (1920x1080) and product name are back to their defaults; EventSystem.current is created.</summary>
+        /// <summary>A fresh engine: objects left from an earlier start are destroyed (== null); input, screen
+        /// (1920x1080) and product name are back to their defaults; EventSystem.current is created. The clock runs on,
+        /// as realtimeSinceStartup does in one process, since the plug-in's static state outlives a host.</summary>
         public static void Start()
         {
             foreach (var obj in Objects) obj.destroyed = true;
@@ -49,7 +50,6 @@ namespace StandIn
             Roots.Clear();
             PendingDestroys.Clear();
             Coroutines.Clear();
-            Clock = 0;
             ScreenWidth = 1920;
             ScreenHeight = 1080;
             ProductName = "VRising";

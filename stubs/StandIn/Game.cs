@@ -33,7 +33,7 @@ namespace StandIn
         {
             if (World != null) World.IsCreated = false;
             Server.Sent.Clear();
-            _serverStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            _serverStart = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - Engine.Clock;
 
             var world = new World("Client_World");
             World = world;
@@ -46,7 +46,7 @@ namespace StandIn
             world.CreateSystemManaged<AbilityInputSystem>();
             world.CreateSystemManaged<PrefabCollectionSystem>();
             world.CreateSystemManaged<ClientScriptMapper>()._ClientGameManager =
-                new ClientGameManager { ServerTime = new ServerTime { Time = _serverStart } };
+                new ClientGameManager { ServerTime = new ServerTime { Time = _serverStart + Engine.Clock } };
             var bootstrap = world.CreateSystemManaged<ClientBootstrapSystem>();
             bootstrap.HailMessageStruct = new HailMessage { Name = serverName ?? string.Empty, SessionGuid = sessionGuid ?? string.Empty };
             bootstrap._LastConnectData = new ConnectData { ConnectAddress = "127.0.0.1:9876" };

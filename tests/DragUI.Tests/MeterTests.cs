@@ -43,12 +43,10 @@ public class MeterTests : HostTest
     static IEnumerable<string> Commands() =>
         Game.Sent.Where(s => s.Event is ChatMessageEvent).Select(s => ((ChatMessageEvent)s.Event).MessageText.Value);
 
-    /// <summary>Closes and opens a window from the bar, which redraws it (the timed redraw runs on a clock that
-    /// an earlier host in this process may have left ahead).</summary>
-    string Reopen(string bar)
+    /// <summary>The UI after its next timed redraw.</summary>
+    string Shown()
     {
-        Host.Click(bar);
-        Host.Click(bar);
+        Host.Wait(0.3);
         return Host.Show();
     }
 
@@ -89,11 +87,10 @@ public class MeterTests : HostTest
         Host.Wait(7);                                    // FightTimeoutSeconds (6) after the last hit
         Assert.Null(Services.DamageMeter.Current);
         Assert.Contains("DPS: fight vs Bandit Thug: 400 damage", Output);
-        Assert.Contains("Last fight: vs <b>Bandit Thug</b>", Reopen("DPS 400"));
+        Assert.Contains("Last fight: vs <b>Bandit Thug</b>", Shown());
 
         Host.Click("Reset");
-        Host.Frame();
-        Assert.Contains("No fight yet.", Reopen("DPS -"));
+        Assert.Contains("No fight yet.", Shown());
         Assert.Empty(Services.DamageMeter.History);
     }
 
@@ -151,7 +148,7 @@ public class MeterTests : HostTest
         Host.Frame();
         Assert.Equal(new[] { ".lvl log" }, Commands());
         Host.Server("Level logging disabled.");
-        Assert.Contains("Bloodcraft level log: off", Reopen(xp));
+        Assert.Contains("Bloodcraft level log: off", Shown());
 
         Host.Click("Reset");
         Assert.Equal(0, Services.ExperienceTracker.Current.Total);
