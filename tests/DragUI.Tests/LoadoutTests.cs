@@ -178,4 +178,53 @@ public class LoadoutTests : HostTest
         Assert.Contains("Weapon Spear T08 Sanguine", shown);
         Assert.DoesNotContain("Spare", shown);
     }
+    static double ServerNow => Game.World.GetExistingSystemManaged<ProjectM.Scripting.ClientScriptMapper>()._ClientGameManager.ServerTime.Time;
+
+    /// <summary>An ability of a group that names its character; the cooldown sits on the ability, or on the group.</summary>
+    static Entity Ability(int group, Entity character, int prefab = 0)
+    {
+        var groupEntity = Em.CreateEntity();
+        Em.AddComponentData(groupEntity, new AbilityGroupState { Character = new NetworkedEntity(character), GroupId = new PrefabGUID(group) });
+        var ability = prefab == 0 ? groupEntity : Prefab(prefab);
+        if (prefab != 0) Em.AddComponentData(ability, new AbilityState { GroupEntity = new NetworkedEntity(groupEntity) });
+        Em.AddComponentData(ability, new AbilityCooldownState());
+        return ability;
+    }
+
+    static void Cast(Entity ability, double seconds, float game = 0) =>
+        Em.SetComponentData(ability, new AbilityCooldownState { CooldownEndTime = ServerNow + seconds, CurrentCooldown = game });
+
+    [Fact]
+    public void CooldownTesterTimesYourAbilitiesWhileOpen()
+    {
+        Start();
+        const int BoltAbility = 424242;                  // the ability's prefab, holding its base cooldown
+        var prefab = Prefab(BoltAbility);
+        Em.AddComponentData(prefab, new AbilityCooldownData { Cooldown = new ModifiableFloat { _Value = 8 } });
+        Game.World.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap[new PrefabGUID(BoltAbility)] = prefab;
+        Em.SetComponentData(Me, new AbilityBar_Shared { SpellCooldownRecoveryRate = new ModifiableFloat { _Value = 0.2f } });
+        var bolt = Ability(Shadowbolt, Me, BoltAbility);
+        var whirl = Ability(Whirlwind, Me);
+        var theirs = Ability(FrostBat, Prefab(0));
+
+        Cast(whirl, 2);                                  // while the window is closed: not timed
+        Host.Wait(2.5);
+        Host.Click("Character");
+        Host.Click("CD Test");
+        Host.Frame();                                    // first seen, ready
+        Cast(bolt, 6, 6.4f);
+        Cast(theirs, 6);
+        Host.Wait(3);
+        var shown = Host.Show();
+        Assert.Contains("Your client's cooldown stats:  weapon <b>0%</b> · spell <b>20%</b>", shown);
+        Assert.Matches(@"Blood Shadowbolt\s+spell\s+8.00s\s+6.40s\s+-\s+-\s+3.\ds", shown);
+        Host.Wait(3.5);                                  // measured from the first tick that saw it: 6 s less a frame
+        shown = Host.Show();
+        Assert.Matches(@"Blood Shadowbolt\s+spell\s+8.00s\s+6.40s\s+5.98s\s+5.98s \(1\)\s+ready\s+33.7%\s+25.2%", shown);
+        Assert.Matches(@"Sword Whirlwind Spin\s+weapon\s+-\s+-\s+-\s+-\s+ready", shown);
+        Assert.DoesNotContain("Frost Frost Bat", shown);
+
+        Host.Click("Reset");
+        Assert.Matches(@"Blood Shadowbolt\s+spell\s+8.00s\s+-\s+-\s+-\s+ready", Shown());   // seen again, no samples
+    }
 }
