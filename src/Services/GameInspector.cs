@@ -23,7 +23,6 @@ internal static class GameInspector
 	/// </summary>
 	private static readonly HashSet<string> _quietEvents = new()
 	{
-		"GetVBloodPositionsEvent",
 		"SpellModSetAckEvent",
 	};
 
