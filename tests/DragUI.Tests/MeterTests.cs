@@ -132,7 +132,7 @@ public class MeterTests : HostTest
         var group = Services.ExperienceTracker.Current;
         Assert.Equal((1, 2), (group.Exo, group.Prestige));
         Assert.Equal(300, group.Quest);
-        Assert.True(group.Mobs >= 1250);
+        Assert.True(group.Mobs >= 1250);                 // the first gain may be dropped: no group held it yet
         Assert.Equal(2, Commands().Count());             // one sync a session
 
         Host.Wait(60);                                   // a rate needs a minute of play
