@@ -26,6 +26,8 @@ public abstract class HostTest : IDisposable
     /// <summary>Starts the host and waits until the UI is up.</summary>
     protected Driver Start(string server = "Test server", string? character = null, string product = "VRising")
     {
+        // The meter's fight history outlives a world, and so a host in this process: each test starts without one.
+        DragUI.Services.DamageMeter.Reset();
         Host = new Driver(Folder, server, character, product: product);
         Host.Wait(2.5);
         return Host;

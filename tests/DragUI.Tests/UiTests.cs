@@ -52,9 +52,6 @@ public class UiTests : HostTest
     public void BarButtonOpensAndClosesItsWindowHighlightedWhileOpen(string? menu, string label, string window)
     {
         Start();
-        // The meter's history outlives a host in this process; the bar reads "DPS -" only without one.
-        DragUI.Services.DamageMeter.Reset();
-        Host.Wait(0.5);
         bool before = Visible(window);
         var entry = menu ?? label;
         for (int i = 0; i < 2; i++)
