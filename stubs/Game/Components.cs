@@ -22,7 +22,7 @@ namespace ProjectM
         MovementSpeed, ReducedBloodDrain, ResourceYield,
     }
 
-    /// <summary>How a stat modifier applies; 3 adds, 5 multiplies the base and adds, 6 adds (StatSheet casts these).</summary>
+    /// <summary>How a stat modifier applies; 3 and 6 add, 5 (unnamed here) scales the base (StatSheet casts these).</summary>
     public enum ModificationType
     {
         Multiply = 0,
@@ -30,8 +30,7 @@ namespace ProjectM
         Min = 2,
         Add = 3,
         Max = 4,
-        MultiplyBaseAdd = 5,
-        AddToBase = 6,
+        MultiplyBaseAdd = 6,
     }
 
     public enum EquipmentType { Bag, Headgear, Chest, Gloves, Legs, Footgear, Cloak, MagicSource, Weapon }
