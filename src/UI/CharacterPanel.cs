@@ -131,7 +131,7 @@ internal sealed class CharacterPanel : Window
                 break;
             }
             var sum = row.Total ?? (row.Parts.Count > 0
-                ? row.Parts.Where(p => p.Type is ModificationType.Add or ModificationType.MultiplyBaseAdd).Sum(p => p.Value)
+                ? row.Parts.Where(p => p.Type is ModificationType.Add or (ModificationType)6).Sum(p => p.Value)
                 : (float?)null);
             var check = row.ClientValue.HasValue && row.Total.HasValue && System.Math.Abs(row.ClientValue.Value - row.Total.Value) > 0.0005f
                 ? "game: " + StatSheet.FormatValue(row.Format, row.ClientValue.Value, false)

@@ -22,7 +22,7 @@ namespace ProjectM
         MovementSpeed, ReducedBloodDrain, ResourceYield,
     }
 
-    /// <summary>How a stat modifier applies; 3 and 6 add, 5 (unnamed here) scales the base (StatSheet casts these).</summary>
+    /// <summary>How a stat modifier applies, with the game's numbers: Add (3) and AddToBase (6) add, MultiplyBaseAdd (5) scales the base (StatSheet casts these).</summary>
     public enum ModificationType
     {
         Multiply = 0,
@@ -30,7 +30,8 @@ namespace ProjectM
         Min = 2,
         Add = 3,
         Max = 4,
-        MultiplyBaseAdd = 6,
+        MultiplyBaseAdd = 5,
+        AddToBase = 6,
     }
 
     public enum EquipmentType { Bag, Headgear, Chest, Gloves, Legs, Footgear, Cloak, MagicSource, Weapon }

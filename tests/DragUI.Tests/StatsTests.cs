@@ -72,7 +72,7 @@ public class StatsTests : HostTest
     public void RowWithoutClientValueSumsItsAdditivePartsOnly()
     {
         Start();
-        // MultiplyBaseAdd (6) adds; 5 scales the base and is no addend.
+        // AddToBase (6) adds; MultiplyBaseAdd (5) scales the base and is no addend.
         AddBuff(ChaosKindling, 1, Mod(UnitStatType.DamageVsBeasts, 6, 0.1f), Mod(UnitStatType.DamageVsBeasts, 5, 0.5f));
         OpenSheet();
 
