@@ -23,6 +23,7 @@ internal static class GameInspector
 	/// </summary>
 	private static readonly HashSet<string> _quietEvents = new()
 	{
+		"GetVBloodPositionsEvent",
 		"SpellModSetAckEvent",
 	};
 

@@ -24,7 +24,7 @@ public class DiagnosticsTests : HostTest
     }
 
     [Fact]
-    public void EverySentEventIsLoggedByItsNameWithDiagnosticsOn()
+    public void SentEventsAreLoggedByNameAndQuietOnesLeftOutWithDiagnosticsOn()
     {
         StartWith(true);
         Host.Click("Familiars");
@@ -32,8 +32,8 @@ public class DiagnosticsTests : HostTest
         Host.Frame();
         Assert.Contains("sent: ChatMessageEvent .fam t", Output);
         Assert.Contains("[diag] Sent ChatMessageEvent: ChatMessageEvent", Output);
-        Assert.Contains("sent: GetVBloodPositionsEvent", Output);
-        Assert.Contains("[diag] Sent GetVBloodPositionsEvent", Output);
+        Assert.Contains("sent: GetVBloodPositionsEvent", Output);        // sent every PollSeconds, but quiet
+        Assert.DoesNotContain("[diag] Sent GetVBloodPositionsEvent", Output);
     }
 
     [Fact]
