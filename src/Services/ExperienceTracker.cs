@@ -419,10 +419,10 @@ namespace DragUI.Services
 
         private static void FlushPending()
         {
-            // With no loaded data or no group, held gains are dropped rather than recorded.
+            // With no loaded data or no group to leave, held gains stay held and are recorded
+            // into the group that opens.
             if (_data == null || Current == null)
             {
-                _pending.Clear();
                 return;
             }
             while (_pending.Count > 0)

@@ -132,7 +132,7 @@ public class MeterTests : HostTest
         var group = Services.ExperienceTracker.Current;
         Assert.Equal((1, 2), (group.Exo, group.Prestige));
         Assert.Equal(300, group.Quest);
-        Assert.True(group.Mobs >= 1250);                 // the first gain may be dropped: no group held it yet
+        Assert.Equal(2250, group.Mobs);                  // the gain that started the sync counts too
         Assert.Equal(2, Commands().Count());             // one sync a session
 
         Host.Wait(60);                                   // a rate needs a minute of play
@@ -141,7 +141,7 @@ public class MeterTests : HostTest
         Host.Click(xp);
         var shown = Host.Show();
         Assert.Contains("Exo 1", shown);
-        Assert.Contains("1.3k", shown);
+        Assert.Contains("2.3k", shown);
 
         Game.ClearSent();
         Host.Click("Level log");
@@ -160,6 +160,8 @@ public class MeterTests : HostTest
         File.WriteAllText(Path.Combine(Folder, "beldelix.DragUI.cfg"), "[Experience]\nIdleMinutes = 1\n");
         Start(character: "Mira");
         Host.Server("+100 experience");
+        Host.Wait(1);
+        Host.Server("+200 experience");                  // held while the first opens the group
         Host.Wait(4);
         var alpha = Game.SpawnVBlood(Alpha, default);
         Host.Wait(1);
@@ -168,7 +170,7 @@ public class MeterTests : HostTest
         Host.Server("+5,000 experience");
         Host.Wait(4);
         var first = Services.ExperienceTracker.Current;
-        Assert.Equal((100d, 5000d), (first.Mobs, first.VBlood));
+        Assert.Equal((300d, 5000d), (first.Mobs, first.VBlood));
 
         Host.Server("You have prestiged in Experience[3]!");
         Host.Server("+200 experience");
