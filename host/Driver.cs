@@ -77,6 +77,7 @@ public sealed class Driver
 
     public void Mouse(float x, float y) { Engine.MoveMouse(x, y); Frame(); }
     public void Down() { Engine.MouseDown(); Frame(); }
+    public void Scroll(float notches) { Engine.Scroll(notches); Frame(); }
     public void Up() { Engine.MouseUp(); Frame(); }
     public void Type(string text) { Engine.TypeText(text); Frame(); }
     public void Enter() { Engine.PressEnter(); Frame(); }
@@ -125,6 +126,7 @@ public sealed class Driver
                 Mouse(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture),
                     float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
                 break;
+            case "scroll": Scroll(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
             case "down": Down(); break;
             case "up": Up(); break;
             case "key": Key(rest); break;

@@ -27,9 +27,11 @@ namespace StandIn
         internal static bool MouseHeld;
         internal static bool MouseDownThisFrame;
         internal static bool MouseUpThisFrame;
+        internal static float ScrollThisFrame;
         internal static readonly HashSet<KeyCode> KeysDown = new();
         internal static readonly HashSet<KeyCode> KeysHeld = new();
         private static readonly List<bool> _queuedMouse = new();
+        private static float _queuedScroll;
         private static readonly HashSet<KeyCode> _queuedKeys = new();
 
         // The click handler (Button or TMP_InputField object) under the last press.
@@ -55,6 +57,7 @@ namespace StandIn
             ProductName = "VRising";
             Mouse = Vector2.zero;
             MouseHeld = MouseDownThisFrame = MouseUpThisFrame = false;
+            ScrollThisFrame = _queuedScroll = 0f;
             KeysDown.Clear();
             KeysHeld.Clear();
             _queuedMouse.Clear();
@@ -89,6 +92,8 @@ namespace StandIn
                 }
             }
             _queuedMouse.Clear();
+            ScrollThisFrame = _queuedScroll;
+            _queuedScroll = 0f;
 
             // Pressed keys are down and held for one frame, then released.
             KeysDown.Clear();
@@ -105,7 +110,7 @@ namespace StandIn
                 if (!coroutine.Step()) Coroutines.Remove(coroutine);
         }
 
-        /// <summary>The EventSystem's work for this frame: press, release-click, focus, and Enter in the focused field.</summary>
+        /// <summary>The EventSystem's work for this frame: press, release-click, focus, the wheel, and Enter in the focused field.</summary>
         public static void HandlePointer()
         {
             var events = EventSystem.current;
@@ -121,6 +126,12 @@ namespace StandIn
                 var pressed = _pressed;
                 _pressed = null;
                 if (released != null && released == pressed) Click(released);
+            }
+            if (ScrollThisFrame != 0f)
+            {
+                // The wheel goes from the graphic under the pointer up to the first active ScrollRect.
+                for (var t = HitTest(Mouse)?.transform; t is not null; t = t._parent)
+                    if (t.gameObject.GetComponent<ScrollRect>() is { enabled: true } scroll) { scroll.Scroll(ScrollThisFrame); break; }
             }
             if (KeysDown.Contains(KeyCode.Return) || KeysDown.Contains(KeyCode.KeypadEnter))
             {
@@ -168,6 +179,9 @@ namespace StandIn
         /// <summary>Left button released; Input sees it from the next frame.</summary>
         public static void MouseUp() => _queuedMouse.Add(false);
 
+        /// <summary>Wheel notches (positive up) at the mouse position; Input sees them the next frame.</summary>
+        public static void Scroll(float notches) => _queuedScroll += notches;
+
         /// <summary>The keys are down (and held) during the next frame, then released.</summary>
         public static void PressKeys(params KeyCode[] keys) => _queuedKeys.UnionWith(keys);
 
@@ -182,7 +196,8 @@ namespace StandIn
         /// <summary>Enter (Return) is down next frame; a focused single-line field submits then.</summary>
         public static void PressEnter() => PressKeys(KeyCode.Return);
 
-        /// <summary>Centre in screen pixels of the active button labelled so (tags stripped, trimmed); the last in draw order wins.</summary>
+        /// <summary>Centre in screen pixels of the active button labelled so (tags stripped, trimmed) and not clipped there by a
+        /// RectMask2D; the last in draw order wins.</summary>
         public static bool TryFindButton(string label, out Vector2 screenCenter)
         {
             screenCenter = default;
@@ -190,7 +205,7 @@ namespace StandIn
             foreach (var (t, _) in Walk(DrawOrderRoots()))
             {
                 var button = t.gameObject.GetComponent<Button>();
-                if (button == null || !button.enabled || t is not RectTransform rect || !HasLabel(t, label)) continue;
+                if (button == null || !button.enabled || t is not RectTransform rect || !HasLabel(t, label) || Clipped(t, rect.ScreenRect.center)) continue;
                 screenCenter = rect.ScreenRect.center;
                 found = true;
             }
@@ -294,6 +309,14 @@ namespace StandIn
             if (selected == null) return null;
             var field = selected.GetComponent<TMP_InputField>();
             return field != null && field.isFocused && field.interactable && field.isActiveAndEnabled ? field : null;
+        }
+
+        /// <summary>True when an enabled RectMask2D above the object leaves the point out.</summary>
+        private static bool Clipped(Transform t, Vector2 point)
+        {
+            for (; t is not null; t = t._parent)
+                if (t.gameObject.GetComponent<RectMask2D>() is { enabled: true } && t is RectTransform mask && !mask.ScreenRect.Contains(point)) return true;
+            return false;
         }
 
         private static bool HasLabel(Transform button, string label)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's ScrollRect and Scrollbar: their settings only (no scrolling input is simulated).
+// Stand-in for UnityEngine.UI's ScrollRect and Scrollbar: their settings, and the mouse wheel over a vertical, Clamped ScrollRect.
 namespace UnityEngine.UI
 {
     public sealed class ScrollRect : MonoBehaviour
@@ -28,6 +28,21 @@ namespace UnityEngine.UI
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
 
         internal override bool NeedsRectTransform => true;
+
+        /// <summary>The wheel (notches, positive up): moves the content by scrollSensitivity a notch, kept within
+        /// the content's height less the viewport's.</summary>
+        internal void Scroll(float notches)
+        {
+            if (content == null || !vertical) return;
+            var position = content.anchoredPosition;
+            position.y -= notches * scrollSensitivity;
+            if (movementType == MovementType.Clamped)
+            {
+                var range = Mathf.Max(0f, content.rect.height - (viewport != null ? viewport : (RectTransform)transform).rect.height);
+                position.y = Mathf.Clamp(position.y, 0f, range);
+            }
+            content.anchoredPosition = position;
+        }
     }
 
     public sealed class Scrollbar : Selectable
