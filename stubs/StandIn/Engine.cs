@@ -179,7 +179,7 @@ namespace StandIn
         /// <summary>Left button released; Input sees it from the next frame.</summary>
         public static void MouseUp() => _queuedMouse.Add(false);
 
-        /// <summary>Wheel notches (positive up) at the mouse position; Input sees them the next frame.</summary>
+        /// <summary>Wheel notches (positive up) at the mouse position; they are this frame's wheel next frame.</summary>
         public static void Scroll(float notches) => _queuedScroll += notches;
 
         /// <summary>The keys are down (and held) during the next frame, then released.</summary>
@@ -196,8 +196,8 @@ namespace StandIn
         /// <summary>Enter (Return) is down next frame; a focused single-line field submits then.</summary>
         public static void PressEnter() => PressKeys(KeyCode.Return);
 
-        /// <summary>Centre in screen pixels of the active button labelled so (tags stripped, trimmed) and not clipped there by a
-        /// RectMask2D; the last in draw order wins.</summary>
+        /// <summary>Centre in screen pixels of the active button labelled so (tags stripped, trimmed) that a press there
+        /// reaches; the last in draw order wins.</summary>
         public static bool TryFindButton(string label, out Vector2 screenCenter)
         {
             screenCenter = default;
@@ -205,7 +205,7 @@ namespace StandIn
             foreach (var (t, _) in Walk(DrawOrderRoots()))
             {
                 var button = t.gameObject.GetComponent<Button>();
-                if (button == null || !button.enabled || t is not RectTransform rect || !HasLabel(t, label) || Clipped(t, rect.ScreenRect.center)) continue;
+                if (button == null || !button.enabled || t is not RectTransform rect || !HasLabel(t, label) || ClickHandler(HitTest(rect.ScreenRect.center)) != t.gameObject) continue;
                 screenCenter = rect.ScreenRect.center;
                 found = true;
             }
@@ -309,14 +309,6 @@ namespace StandIn
             if (selected == null) return null;
             var field = selected.GetComponent<TMP_InputField>();
             return field != null && field.isFocused && field.interactable && field.isActiveAndEnabled ? field : null;
-        }
-
-        /// <summary>True when an enabled RectMask2D above the object leaves the point out.</summary>
-        private static bool Clipped(Transform t, Vector2 point)
-        {
-            for (; t is not null; t = t._parent)
-                if (t.gameObject.GetComponent<RectMask2D>() is { enabled: true } && t is RectTransform mask && !mask.ScreenRect.Contains(point)) return true;
-            return false;
         }
 
         private static bool HasLabel(Transform button, string label)

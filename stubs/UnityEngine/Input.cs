@@ -19,8 +19,5 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int button) => button == 0 && Engine.MouseDownThisFrame;
 
         public static bool GetMouseButtonUp(int button) => button == 0 && Engine.MouseUpThisFrame;
-
-        /// <summary>The wheel this frame, in notches (y positive up).</summary>
-        public static Vector2 mouseScrollDelta => new(0f, Engine.ScrollThisFrame);
     }
 }

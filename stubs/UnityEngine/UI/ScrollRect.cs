@@ -29,19 +29,13 @@ namespace UnityEngine.UI
 
         internal override bool NeedsRectTransform => true;
 
-        /// <summary>The wheel (notches, positive up): moves the content by scrollSensitivity a notch, kept within
-        /// the content's height less the viewport's.</summary>
+        /// <summary>The wheel (notches, positive up) on a vertical, Clamped rect, as the project's are: moves the
+        /// content by scrollSensitivity a notch, kept within the content's height less the viewport's.</summary>
         internal void Scroll(float notches)
         {
-            if (content == null || !vertical) return;
-            var position = content.anchoredPosition;
-            position.y -= notches * scrollSensitivity;
-            if (movementType == MovementType.Clamped)
-            {
-                var range = Mathf.Max(0f, content.rect.height - (viewport != null ? viewport : (RectTransform)transform).rect.height);
-                position.y = Mathf.Clamp(position.y, 0f, range);
-            }
-            content.anchoredPosition = position;
+            var range = Mathf.Max(0f, content.rect.height - viewport.rect.height);
+            content.anchoredPosition = new Vector2(content.anchoredPosition.x,
+                Mathf.Clamp(content.anchoredPosition.y - notches * scrollSensitivity, 0f, range));
         }
     }
 
