@@ -460,6 +460,8 @@ namespace DragUI.Services
             catch (Exception ex)
             {
                 Core.Log.LogWarning($"Couldn't read {path}: {ex.Message}");
+                // The unreadable file is left as it is: this session's XP isn't saved over it.
+                _path = null;
             }
             Core.Diag($"XP tracking loaded for {_character}: {_data.Groups.Count} groups.");
             return true;

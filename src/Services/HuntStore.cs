@@ -45,7 +45,11 @@ internal static class HuntStore
         _selected.Clear();
         // The path is resolved on every load, so a relogin to another server writes to that
         // server's file.
-        if (!ServerData.TryGetPath("hunts.txt", out _path)) return;
+        if (!ServerData.TryGetPath("hunts.txt", out _path))
+        {
+            Changed?.Invoke();
+            return;
+        }
         try
         {
             if (File.Exists(_path))

@@ -215,7 +215,11 @@ internal sealed class StatChoices
             return;
         }
         if (!ChatCommandSender.TrySend($"{_prefix} get"))
+        {
+            // Forgetting the watched item makes the next Watch refresh again.
+            _watched = null;
             return;
+        }
         // Caps are the same for every type, so once all are known, `lst` is skipped on later
         // reads.
         if (Stats.Any(s => s.Cap == null))

@@ -246,6 +246,12 @@ internal sealed class FamiliarPanel : Window
 		// After a rebuild the armed familiar may have no row any more. It is dropped here, so a
 		// later click on a new row for the same familiar has to confirm again.
 		if (_confirmDelete is not null && !_deleteButtons.ContainsKey(_confirmDelete)) _confirmDelete = null;
+		// A row that is still armed is rebuilt reading "Sure?", as the next click on it deletes.
+		else if (_confirmDelete is not null)
+		{
+			_deleteButtons[_confirmDelete].Label.text = "Sure?";
+			_deleteButtons[_confirmDelete].SetColors(Theme.Accent, Theme.AccentHover);
+		}
 	}
 
 	/// One row in the "All" tab: the familiar's name and level, its box, a Delete button (a second click within a few seconds confirms)

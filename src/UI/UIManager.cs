@@ -587,14 +587,15 @@ internal static class UIManager
             }
 
             // The resize handle takes priority over dragging, but only when the bar is the topmost
-            // draggable at that point, so a window lying over it keeps the press.
+            // draggable at that point, so a window lying over it keeps the press. The same holds for
+            // a drag handle.
             if (Contains(_bar.ResizeHandle, mouse) && TopmostAt(mouse) == _bar.Root)
             {
                 _resizing = true;
                 _dragStartMouse = mouse;
                 _resizeStartWidth = _bar.Width;
             }
-            else if (hit != null)
+            else if (hit != null && TopmostAt(mouse) == hit.Root)
             {
                 _drag = hit;
                 _dragStartMouse = mouse;

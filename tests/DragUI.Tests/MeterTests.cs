@@ -188,5 +188,14 @@ public class MeterTests : HostTest
         Host.Server("+1 experience");                    // loads the character's file
         Assert.Equal(new[] { "Prestige 3 (exo ?)", "Prestige ? (exo ?)" },
             Services.ExperienceTracker.Groups.Select(g => g.Label));
+
+        var file = Directory.GetFiles(Folder, "xp-Mira.json", SearchOption.AllDirectories)[0];
+        Host.Quit();
+        File.WriteAllText(file, "{ broken");              // an unreadable file isn't saved over
+        Start(character: "Mira");
+        Host.Server("+1 experience");
+        Host.Wait(4);
+        Quit();
+        Assert.Equal("{ broken", File.ReadAllText(file));
     }
 }
