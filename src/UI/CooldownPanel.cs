@@ -49,29 +49,9 @@ internal sealed class CooldownPanel : Window
         UIFactory.Place(UIFactory.CreateButton("Reset", Root, "Reset", 12f, Services.CooldownTester.Reset, 12f, true).Rect,
             Width - 100f, 51f, 88f, RowHeight);
 
-        // Header row: small uppercase captions, letter-spaced.
-        string[] headers = { "Ability", "Type", "Base", "Game", "Last", "Avg (n)", "Left", "As rate", "As reduct." };
-        for (int i = 0; i < headers.Length; i++)
-        {
-            var h = UIFactory.CreateText(headers[i], Root, headers[i].ToUpperInvariant(), 10f, Theme.TextDim,
-                i == 0 ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight);
-            h.characterSpacing = 1.5f;
-            UIFactory.Place(h.rectTransform, ColX[i], HeaderY, ColW[i], 20f);
-        }
-        UIFactory.CreateDivider(Root, 12f, HeaderY + 20f, Width - 24f);
-
-        // `Rows` fixed rows, filled by Refresh(); empty cells show when fewer skills have been used.
-        for (int r = 0; r < Rows; r++)
-        {
-            _cells[r] = new TextMeshProUGUI[ColX.Length];
-            for (int c = 0; c < ColX.Length; c++)
-            {
-                var cell = UIFactory.CreateText($"C{r}_{c}", Root, string.Empty, 12f, Theme.Text,
-                    c == 0 ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight);
-                UIFactory.Place(cell.rectTransform, ColX[c], RowsTop + r * RowHeight, ColW[c], RowHeight);
-                _cells[r][c] = cell;
-            }
-        }
+        // The header row, then `Rows` fixed rows, filled by Refresh(); empty cells show when fewer skills have been used.
+        CreateTable(new[] { "Ability", "Type", "Base", "Game", "Last", "Avg (n)", "Left", "As rate", "As reduct." },
+            ColX, ColW, HeaderY, RowsTop, RowHeight, _cells);
 
         _empty = UIFactory.CreateText("Empty", Root, "Use a weapon skill or spell - it shows up here, " +
             "and its cooldown is timed until it's ready again.", 12f, Theme.TextDim, TextAlignmentOptions.MidlineLeft);

@@ -39,27 +39,8 @@ internal sealed class DpsPanel : Window
         UIFactory.Place(UIFactory.CreateButton("Reset", Root, "Reset", 12f, DamageMeter.Reset, 12f, true).Rect,
             Width - 100f, 51f, 88f, RowHeight);
 
-        string[] headers = { "Ability", "Damage", "Share", "Hits", "Crit" };
-        for (int i = 0; i < headers.Length; i++)
-        {
-            var h = UIFactory.CreateText(headers[i], Root, headers[i].ToUpperInvariant(), 10f, Theme.TextDim,
-                i == 0 ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight);
-            h.characterSpacing = 1.5f;
-            UIFactory.Place(h.rectTransform, ColX[i], HeaderY, ColW[i], 20f);
-        }
-        UIFactory.CreateDivider(Root, 12f, HeaderY + 20f, Width - 24f);
-
-        for (int r = 0; r < Rows; r++)
-        {
-            _cells[r] = new TextMeshProUGUI[ColX.Length];
-            for (int c = 0; c < ColX.Length; c++)
-            {
-                var cell = UIFactory.CreateText($"C{r}_{c}", Root, string.Empty, 12f, Theme.Text,
-                    c == 0 ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight);
-                UIFactory.Place(cell.rectTransform, ColX[c], RowsTop + r * RowHeight, ColW[c], RowHeight);
-                _cells[r][c] = cell;
-            }
-        }
+        CreateTable(new[] { "Ability", "Damage", "Share", "Hits", "Crit" },
+            ColX, ColW, HeaderY, RowsTop, RowHeight, _cells);
 
         var earlier = UIFactory.CreateText("Earlier", Root, "EARLIER FIGHTS", 10f, Theme.TextDim);
         earlier.characterSpacing = 1.5f;

@@ -38,27 +38,8 @@ internal sealed class ExperiencePanel : Window
         UIFactory.Place(UIFactory.CreateButton("Reset", Root, "Reset", 12f, ExperienceTracker.ResetCurrent, 12f, true).Rect,
             Width - 100f, 51f, 88f, RowHeight);
 
-        string[] headers = { "Group", "Active", "Quest", "Mobs", "V Blood", "Per hour" };
-        for (int i = 0; i < headers.Length; i++)
-        {
-            var h = UIFactory.CreateText(headers[i], Root, headers[i].ToUpperInvariant(), 10f, Theme.TextDim,
-                i == 0 ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight);
-            h.characterSpacing = 1.5f;
-            UIFactory.Place(h.rectTransform, ColX[i], HeaderY, ColW[i], 20f);
-        }
-        UIFactory.CreateDivider(Root, 12f, HeaderY + 20f, Width - 24f);
-
-        for (int r = 0; r < Rows; r++)
-        {
-            _cells[r] = new TextMeshProUGUI[ColX.Length];
-            for (int c = 0; c < ColX.Length; c++)
-            {
-                var cell = UIFactory.CreateText($"C{r}_{c}", Root, string.Empty, 12f, Theme.Text,
-                    c == 0 ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight);
-                UIFactory.Place(cell.rectTransform, ColX[c], RowsTop + r * RowHeight, ColW[c], RowHeight);
-                _cells[r][c] = cell;
-            }
-        }
+        CreateTable(new[] { "Group", "Active", "Quest", "Mobs", "V Blood", "Per hour" },
+            ColX, ColW, HeaderY, RowsTop, RowHeight, _cells);
 
         _empty = UIFactory.CreateText("Empty", Root, "No XP yet - gains show up here a few seconds after they land.",
             12f, Theme.TextDim, TextAlignmentOptions.MidlineLeft);

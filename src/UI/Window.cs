@@ -71,6 +71,35 @@ internal abstract class Window
         Root.gameObject.SetActive(false);
     }
 
+    /// <summary>
+    /// A header row of small uppercase, letter-spaced captions with a divider under it, then one
+    /// line of empty cells per row of <paramref name="cells"/>: the first column left-aligned,
+    /// the rest right-aligned.
+    /// </summary>
+    protected void CreateTable(string[] headers, float[] colX, float[] colW, float headerY, float rowsTop, float rowHeight, TextMeshProUGUI[][] cells)
+    {
+        for (int i = 0; i < headers.Length; i++)
+        {
+            var h = UIFactory.CreateText(headers[i], Root, headers[i].ToUpperInvariant(), 10f, Theme.TextDim,
+                i == 0 ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight);
+            h.characterSpacing = 1.5f;
+            UIFactory.Place(h.rectTransform, colX[i], headerY, colW[i], 20f);
+        }
+        UIFactory.CreateDivider(Root, 12f, headerY + 20f, Width - 24f);
+
+        for (int r = 0; r < cells.Length; r++)
+        {
+            cells[r] = new TextMeshProUGUI[colX.Length];
+            for (int c = 0; c < colX.Length; c++)
+            {
+                var cell = UIFactory.CreateText($"C{r}_{c}", Root, string.Empty, 12f, Theme.Text,
+                    c == 0 ? TextAlignmentOptions.MidlineLeft : TextAlignmentOptions.MidlineRight);
+                UIFactory.Place(cell.rectTransform, colX[c], rowsTop + r * rowHeight, colW[c], rowHeight);
+                cells[r][c] = cell;
+            }
+        }
+    }
+
     public void SetVisible(bool visible)
     {
         // Showing a panel that is already visible does not bring it to the front and does not
