@@ -103,7 +103,7 @@ internal static class BloodcraftStats
         int i = 0;
         // Field order is fixed: prestige multiplier, synergy multiplier, one skipped field, max
         // legacy, max expertise, then four skipped fields; caps therefore start at field 9.
-        float prestKnight = F(f[i++]), synergies = F(f[i++]); i++;
+        float prestigeMult = F(f[i++]), synergyMult = F(f[i++]); i++;
         int maxLegacy = I(f[i++]), maxExpertise = I(f[i++]); i += 4;
         // Twelve weapon caps, then twelve blood caps, then synergy rows of three fields: class id, weapon codes, blood codes.
         float[] weaponCaps = f.Skip(i).Take(12).Select(F).ToArray();
@@ -120,8 +120,8 @@ internal static class BloodcraftStats
             _synergies[I(rows[r])] = (Codes(rows[r + 1]).ToHashSet(), Codes(rows[r + 2]).ToHashSet());
 
         (_prestigeMult, _synergyMult, _maxLegacy, _maxExpertise, _weaponCaps, _bloodCaps) =
-            (prestKnight, synergies, maxLegacy, maxExpertise, weaponCaps, bloodCaps);
-        Core.Diag($"Bloodcraft config: prestige x{prestKnight}, synergy x{synergies}, max legacy {maxLegacy}, max expertise {maxExpertise}.");
+            (prestigeMult, synergyMult, maxLegacy, maxExpertise, weaponCaps, bloodCaps);
+        Core.Diag($"Bloodcraft config: prestige x{prestigeMult}, synergy x{synergyMult}, max legacy {maxLegacy}, max expertise {maxExpertise}.");
     }
 
     private static void ParseProgress(string[] f)

@@ -61,8 +61,8 @@ internal static class ServerData
         name = string.Empty;
         try
         {
-            var bootstraps = Core.Client.GetExistingSystemManaged<ClientBootstrapSystem>();
-            var hail = bootstraps.HailMessageStruct;
+            var bootstrap = Core.Client.GetExistingSystemManaged<ClientBootstrapSystem>();
+            var hail = bootstrap.HailMessageStruct;
             name = hail.Name.Value;
 
             // An empty GUID counts as no session id, because otherwise every server that sends
@@ -71,12 +71,12 @@ internal static class ServerData
                 return sessionId.ToString();
 
             // The server sent no session id, so fall back to its address and say so.
-            string endpoint = bootstraps._LastConnectData.ConnectAddress.ToString();
+            string endpoint = bootstrap._LastConnectData.ConnectAddress.ToString();
             Core.Log.LogWarning($"The server sent no session id; telling it apart by its address ({endpoint}).");
 
             // Made safe for use as a folder name.
-            string path = string.Concat(endpoint.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-            if (!string.IsNullOrWhiteSpace(path)) return path;
+            string folderName = string.Concat(endpoint.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+            if (!string.IsNullOrWhiteSpace(folderName)) return folderName;
         }
         catch (Exception e) { Core.Log.LogWarning($"Couldn't tell which server this is: {e.Message}"); }
         // Every server whose key can't be read ends up sharing this folder.

@@ -163,21 +163,21 @@ internal static class StatSheet
         foreach (var r in rows.Values) r.Total = r.ClientValue;
 
         // Listed bonuses go in as their own parts.
-        foreach (var (_, bs, badd, bsource) in bonusRows)
-            if (rows.TryGetValue(bs, out var br))
-                br.Parts.Add(new Part(bsource, badd, (ModificationType)3));
+        foreach (var (_, stat, add, source) in bonusRows)
+            if (rows.TryGetValue(stat, out var bonusRow))
+                bonusRow.Parts.Add(new Part(source, add, (ModificationType)3));
 
         // Replace the observed server values folded into the client total with the listed bonuses.
         foreach (var row in rows.Values)
         {
             // Rows with no client value keep a null total and are never reconciled.
-            if (row.ClientValue is not float ca) continue;
+            if (row.ClientValue is not float clientValue) continue;
             float foldedSum = serverObs.Values.Sum(h => h.GetValueOrDefault(row.Stat));
             float bonusSum = bonusRows.Where(r => r.Stat == row.Stat).Sum(r => r.Add);
             // The server's own buff values are already inside the client total, so they are taken
             // out and the listed bonuses put in their place. Example: client 0.30, observed 0.08
             // and listed 0.10 give a total of 0.32.
-            row.Total = ca - foldedSum + bonusSum;
+            row.Total = clientValue - foldedSum + bonusSum;
         }
 
         // Reconcile: the gap = total − Σ additive parts, inserted as one line when every part is additive.

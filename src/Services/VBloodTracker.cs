@@ -613,17 +613,17 @@ internal static class VBloodTracker
     {
         static string Name(int guid) => VBloodCatalog.TryGet(guid, out var v) ? v.Name : guid.ToString();
 
-        var now = new HashSet<int>(listed.Keys);
+        var current = new HashSet<int>(listed.Keys);
         if (_lastListed == null)
         {
             // First response after login: log which bosses are missing.
-            var missing = VBloodCatalog.All.Where(v => !now.Contains(v.Guid.GuidHash)).Select(v => v.Name);
+            var missing = VBloodCatalog.All.Where(v => !current.Contains(v.Guid.GuidHash)).Select(v => v.Name);
             Core.Log.LogInfo($"V Blood position response: {listed.Count} listed. Not listed: {string.Join(", ", missing)}.");
         }
         else
         {
-            var appeared = now.Except(_lastListed).Select(Name).ToList();
-            var vanished = _lastListed.Except(now).Select(Name).ToList();
+            var appeared = current.Except(_lastListed).Select(Name).ToList();
+            var vanished = _lastListed.Except(current).Select(Name).ToList();
             if (appeared.Count > 0)
             {
                 Core.Log.LogInfo($"Server list: now listed {string.Join(", ", appeared)}.");
@@ -635,7 +635,7 @@ internal static class VBloodTracker
             }
         }
 
-        _lastListed = now;
+        _lastListed = current;
 
         if (Settings.Diagnostics)
         {

@@ -108,8 +108,8 @@ internal sealed class CharacterPanel : Window
             return;
         }
 
-        var crit = rows.FirstOrDefault(r => r.Stat == UnitStatType.PhysicalPower)?.Total ?? 0f;
-        var spellCrit = rows.FirstOrDefault(r => r.Stat == UnitStatType.SpellPower)?.Total ?? 0f;
+        var physicalPower = rows.FirstOrDefault(r => r.Stat == UnitStatType.PhysicalPower)?.Total ?? 0f;
+        var spellPower = rows.FirstOrDefault(r => r.Stat == UnitStatType.SpellPower)?.Total ?? 0f;
         var physFactor = StatSheet.CritFactor(rows, UnitStatType.PhysicalCriticalStrikeChance, UnitStatType.PhysicalCriticalStrikeDamage);
         var spellFactor = StatSheet.CritFactor(rows, UnitStatType.SpellCriticalStrikeChance, UnitStatType.SpellCriticalStrikeDamage);
 
@@ -121,7 +121,7 @@ internal sealed class CharacterPanel : Window
             _ => "<color=#EBBA52>PerkShop: checking...</color>",
         };
         _summary.text = $"{bloodNote} · {perkNote}\n"
-            + $"Average hit power incl. crits ≈ physical {crit * physFactor:0.#} (x{physFactor:0.##}) · spell {spellCrit * spellFactor:0.#} (x{spellFactor:0.##})";
+            + $"Average hit power incl. crits ≈ physical {physicalPower * physFactor:0.#} (x{physFactor:0.##}) · spell {spellPower * spellFactor:0.#} (x{spellFactor:0.##})";
 
         var line = 0;
         foreach (var row in rows)

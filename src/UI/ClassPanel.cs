@@ -186,9 +186,9 @@ internal sealed class ClassPanel : Window
     private void Restyle(Tile tile, bool known, int current)
     {
         var id = tile.ClassId;
-        var synergies = ClassChoices.SynergiesKnown(id);
-        Set(tile.Weapon, SynergyLine("Weapon", synergies, ClassChoices.SynergyLabels(id, true)));
-        Set(tile.Blood, SynergyLine("Blood", synergies, ClassChoices.SynergyLabels(id, false)));
+        var synergiesKnown = ClassChoices.SynergiesKnown(id);
+        Set(tile.Weapon, SynergyLine("Weapon", synergiesKnown, ClassChoices.SynergyLabels(id, true)));
+        Set(tile.Blood, SynergyLine("Blood", synergiesKnown, ClassChoices.SynergyLabels(id, false)));
 
         var isCurrent = known && id == current;
         Set(tile.Tag, isCurrent ? "CURRENT" : string.Empty);

@@ -184,15 +184,15 @@ internal sealed class ControlBar
             // Only the button widths are scaled, never the gaps; e.g. a row of 88 + 4 + 88 = 180
             // stretched to a nominal of 200 gives scale (200-4)/(180-4) ≈ 1.114.
             float gaps = wrapGap * (end - idx - 1), scale = (nominal - gaps) / (w - gaps);
-            float xW = left;
+            float x = left;
             for (int i = idx; i < end; i++)
             {
                 var (entry, ui) = _buttons[shown[i]];
                 // The last button takes whatever remains instead of a rounded width, so the row's
                 // right edge lands exactly on left + nominal despite the earlier rounding.
-                float bw = i == end - 1 ? left + nominal - xW : Mathf.Round(entry.Width * scale);
-                UIFactory.Place(ui.Rect, xW, rowY, bw, ButtonHeight);
-                xW += bw + wrapGap;
+                float bw = i == end - 1 ? left + nominal - x : Mathf.Round(entry.Width * scale);
+                UIFactory.Place(ui.Rect, x, rowY, bw, ButtonHeight);
+                x += bw + wrapGap;
             }
             rowY += ButtonHeight + wrapGap; idx = end;
         }

@@ -399,9 +399,9 @@ internal static class UIFactory
         nativeScrollbar.targetGraphic = handle;
         // BottomToTop matches ScrollRect's vertical normalized position, where 1 is the top.
         nativeScrollbar.direction = Scrollbar.Direction.BottomToTop;
-        var sn = nativeScrollbar.navigation;
-        sn.mode = Navigation.Mode.None;
-        nativeScrollbar.navigation = sn;
+        var nav = nativeScrollbar.navigation;
+        nav.mode = Navigation.Mode.None;
+        nativeScrollbar.navigation = nav;
 
         scroll.viewport = viewport;
         scroll.content = content;
