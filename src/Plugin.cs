@@ -27,7 +27,7 @@ internal class Plugin : BasePlugin
         {
             // Returns before Instance is used further, so on the server no settings, patches or
             // ticker are ever set up.
-            Log.LogInfo($"{"DragUI"} is a client mod; not loading on the server.");
+            Log.LogInfo("DragUI is a client mod; not loading on the server.");
             return;
         }
 
@@ -43,7 +43,7 @@ internal class Plugin : BasePlugin
         _harmony.PatchAll(typeof(Plugin).Assembly);
 
         Services.Ticker.Start();
-        Log.LogInfo($"{"DragUI"}[{"1.7.0"}] loaded; waiting for the client world.");
+        Log.LogInfo("DragUI[1.7.0] loaded; waiting for the client world.");
     }
 
     /// <summary>One-time carry-over of settings/data from the VBloodHunter ancestor, so the mod's

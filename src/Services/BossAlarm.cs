@@ -209,7 +209,7 @@ internal static class BossAlarm
         // outlives the spawn by AlarmButtonMinutes.
         Active = minutes < lead.TotalMinutes + Settings.AlarmButtonMinutes ? cycle : null;
         // Flashing counts from the window opening, not from the spawn.
-        Flashing = Active is { } a && minutes < Settings.AlarmFlashMinutes;
+        Flashing = Active is not null && minutes < Settings.AlarmFlashMinutes;
 
         // Occurrence is a record struct, so Equals compares boss and time; one notice is posted
         // per occurrence, not per tick.

@@ -172,19 +172,14 @@ internal static class LoadoutService
         {
             if (loadout.Gear.TryGetValue(slot.ToString(), out var guid) && guid != 0)
             {
-                var type = slot;
-                // The slot is copied into a local so each queued lambda keeps its own slot rather
-                // than sharing the loop variable.
-                _steps.Enqueue((() => EquipGear(type, guid), StepSeconds, $"Equipping {GearLabel(slot)}"));
+                _steps.Enqueue((() => EquipGear(slot, guid), StepSeconds, $"Equipping {GearLabel(slot)}"));
             }
         }
         foreach (var (slot, key) in SpellSlots)
         {
             if (loadout.Spells.TryGetValue(key, out var guid) && guid != 0)
             {
-                var spellSlot = key;
-                var spellGuid = guid;
-                _steps.Enqueue((() => SetSpell(spellSlot, spellGuid), StepSeconds, "Setting spells"));
+                _steps.Enqueue((() => SetSpell(key, guid), StepSeconds, "Setting spells"));
             }
         }
         // Passives occupy five slots in a fixed order, so the whole set goes: clear what's there,

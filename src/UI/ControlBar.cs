@@ -76,13 +76,10 @@ internal sealed class ControlBar
             if (e.Children != null)
             {
                 group = new Menu { Group = e };
-                var g = group;
-                // Captures the local g, not group, so each lambda keeps its own Menu even though
-                // group is reassigned on every pass of the loop.
-                e.Toggle = () => SetMenu(_openMenu == g ? null : g);
+                e.Toggle = () => SetMenu(_openMenu == group ? null : group);
                 // A group's button stays highlighted while any of its children's windows is open,
                 // not only while its dropdown is showing.
-                e.IsOpen = () => _openMenu == g || g.Group.Children.Any(c => c.IsOpen());
+                e.IsOpen = () => _openMenu == group || group.Group.Children.Any(c => c.IsOpen());
             }
             var btn = UIFactory.CreateButton(e.Label, Root, e.Label, 13f, e.Toggle, 7f, true);
             _buttons.Add((e, btn));
@@ -162,7 +159,6 @@ internal sealed class ControlBar
             : Mathf.Clamp(_width, _widest, _natural);
         float left = Pad + GripWidth + Gap;             // x where the button rows start
         float rowY = Pad;
-        const float wrapGap = Gap;
 
         int idx = 0;
         while (idx < shown.Count)
@@ -173,7 +169,7 @@ internal sealed class ControlBar
             float w = 0f;
             while (end < shown.Count)
             {
-                float bw = _buttons[shown[end]].Entry.Width + (end > idx ? wrapGap : 0f);
+                float bw = _buttons[shown[end]].Entry.Width + (end > idx ? Gap : 0f);
                 // The first button of a row is always taken even when it is wider than nominal, so
                 // the loop always advances; the 0.5 slack keeps a button from wrapping through
                 // rounding alone.
@@ -183,7 +179,7 @@ internal sealed class ControlBar
             }
             // Only the button widths are scaled, never the gaps; e.g. a row of 88 + 4 + 88 = 180
             // stretched to a nominal of 200 gives scale (200-4)/(180-4) ≈ 1.114.
-            float gaps = wrapGap * (end - idx - 1), scale = (nominal - gaps) / (w - gaps);
+            float gaps = Gap * (end - idx - 1), scale = (nominal - gaps) / (w - gaps);
             float x = left;
             for (int i = idx; i < end; i++)
             {
@@ -192,12 +188,12 @@ internal sealed class ControlBar
                 // right edge lands exactly on left + nominal despite the earlier rounding.
                 float bw = i == end - 1 ? left + nominal - x : Mathf.Round(entry.Width * scale);
                 UIFactory.Place(ui.Rect, x, rowY, bw, ButtonHeight);
-                x += bw + wrapGap;
+                x += bw + Gap;
             }
-            rowY += ButtonHeight + wrapGap; idx = end;
+            rowY += ButtonHeight + Gap; idx = end;
         }
         // Keeps at least one row's height, so an empty bar still has room for its grip and handle.
-        float rowsH = Mathf.Max(rowY - wrapGap, ButtonHeight + Pad);
+        float rowsH = Mathf.Max(rowY - Gap, ButtonHeight + Pad);
 
         float h = rowsH + Pad;
         float zoneH = h - Radius;   // the grip/handle zones span the pill's height minus its rounded caps
@@ -210,7 +206,7 @@ internal sealed class ControlBar
         float dotY0 = Mathf.Ceil((zoneH - (d + 2f * off)) / 2f);
         for (int i = 0; i < _gripDots.Length; i++)
             UIFactory.Place(_gripDots[i], Pad + (i % 2) * off, dotY0 + (i / 2) * off, d, d);
-        UIFactory.Place(ResizeHandle, left + nominal + wrapGap, Pad, ResizeWidth, zoneH);
+        UIFactory.Place(ResizeHandle, left + nominal + Gap, Pad, ResizeWidth, zoneH);
 
         // Keep any open dropdown attached under the (possibly re-wrapped) pill; closed via
         // SetMenu if its group's button has turned invisible since.
@@ -239,9 +235,8 @@ internal sealed class ControlBar
     private void BuildMenu(Menu menu)
     {
         menu.Card = UIFactory.CreateCard(menu.Group.Label + "Menu", Root, Theme.HudBg, Radius).Root;
-        foreach (var child in menu.Group.Children)
+        foreach (var item in menu.Group.Children)
         {
-            var item = child;
             var button = UIFactory.CreateButton(item.Label, menu.Card, item.Label, 13f, () =>
             {
                 SetMenu(null);

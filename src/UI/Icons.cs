@@ -58,7 +58,7 @@ internal static class Icons
 
                 // The colour stays white and only alpha carries the coverage: 8 hits of 16 gives 8
                 // * 255 / 16 = 127.
-                pixels[py * Size + px] = new((byte)255, (byte)255, (byte)255, (byte)(hits * 255 / (Samples * Samples)));
+                pixels[py * Size + px] = new(255, 255, 255, (byte)(hits * 255 / (Samples * Samples)));
             }
         }
 

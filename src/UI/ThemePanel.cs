@@ -62,13 +62,12 @@ internal sealed class ThemePanel : Window
         var i = 0;
         foreach (var (color, rgb) in Theme.Palette)
         {
-            var accent = color;
             // Palette order fills the rows left to right. For example, the eighth entry (i = 7)
             // sits in column 2 of row 1, at x = 14 + 2 * 80 = 174 and y = 79 + 48 = 127.
             var x = 14f + (i % Columns) * (SwatchWidth + SwatchGap);
             var y = GridTop + (i / Columns) * (SwatchHeight + SwatchGap);
 
-            var swatch = UIFactory.CreateButton(color.ToString(), Root, color.ToString(), 12f, () => Pick(accent));
+            var swatch = UIFactory.CreateButton(color.ToString(), Root, color.ToString(), 12f, () => Pick(color));
             UIFactory.Place(swatch.Rect, x, y, SwatchWidth, SwatchHeight);
             swatch.SetColors(rgb, Theme.HoverOf(rgb));
 

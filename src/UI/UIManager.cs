@@ -406,11 +406,8 @@ internal static class UIManager
             Save    = p => Settings.TeleportPopoutPosition = p,
         });
 
-        foreach (Window window in _windows)
+        foreach (Window w in _windows)
         {
-            // Copies the loop variable into a local so each Load and Save lambda captures its own
-            // window.
-            Window w = window;
             _draggables.Add(new Draggable
             {
                 Root    = w.Root,
