@@ -108,15 +108,15 @@ internal static class StatSheet
         {
             // The key is the buff prefab hash that these bonuses arrive through. Registering it
             // here makes the buff loop observe that buff instead of listing it.
-            serverObs[1774716596] = new Dictionary<UnitStatType, float>();
+            serverObs[BloodcraftStats.BonusBuffGuid] = new Dictionary<UnitStatType, float>();
             bonusRows.AddRange(BloodcraftStats.CurrentBonuses()
-                .Select(b => (1774716596, b.Stat, b.Value, b.Source)));
+                .Select(b => (BloodcraftStats.BonusBuffGuid, b.Stat, b.Value, b.Source)));
         }
         if (PerkshopStats.Status == PerkshopStats.State.Present)
         {
-            serverObs[-809648681] = new Dictionary<UnitStatType, float>();
+            serverObs[PerkshopStats.CarrierBuffGuid] = new Dictionary<UnitStatType, float>();
             bonusRows.AddRange(PerkshopStats.Perks
-                .Select(p => (-809648681, p.Stat, p.Value, p.Source)));
+                .Select(p => (PerkshopStats.CarrierBuffGuid, p.Stat, p.Value, p.Source)));
         }
         if (em.HasBuffer<BuffBuffer>(c))
         {

@@ -43,7 +43,7 @@ internal sealed class CharacterPanel : Window
             PerkshopStats.Sync();
             _nextBuildAt = 0;
         }, 12f);
-        UIFactory.Place(refresh.Rect, Width - 130, 51f, 118f, 24f);
+        UIFactory.Place(refresh.Rect, Width - 130, ContentTop, 118f, 24f);
 
         UIFactory.CreateDivider(Root, 12f, 105f, Width - 24f);
 

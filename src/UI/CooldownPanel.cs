@@ -47,7 +47,7 @@ internal sealed class CooldownPanel : Window
         _summary.enableWordWrapping = true;
         UIFactory.Place(_summary.rectTransform, 14f, 47f, Width - 130f, 48f);
         UIFactory.Place(UIFactory.CreateButton("Reset", Root, "Reset", 12f, Services.CooldownTester.Reset, 12f, true).Rect,
-            Width - 100f, 51f, 88f, RowHeight);
+            Width - 100f, ContentTop, 88f, RowHeight);
 
         // The header row, then `Rows` fixed rows, filled by Refresh(); empty cells show when fewer skills have been used.
         CreateTable(new[] { "Ability", "Type", "Base", "Game", "Last", "Avg (n)", "Left", "As rate", "As reduct." },

@@ -37,7 +37,7 @@ internal sealed class DpsPanel : Window
         _summary.enableWordWrapping = true;
         UIFactory.Place(_summary.rectTransform, 14f, 47f, Width - 130f, 48f);
         UIFactory.Place(UIFactory.CreateButton("Reset", Root, "Reset", 12f, DamageMeter.Reset, 12f, true).Rect,
-            Width - 100f, 51f, 88f, RowHeight);
+            Width - 100f, ContentTop, 88f, RowHeight);
 
         CreateTable(new[] { "Ability", "Damage", "Share", "Hits", "Crit" },
             ColX, ColW, HeaderY, RowsTop, RowHeight, _cells);

@@ -34,9 +34,9 @@ internal sealed class ExperiencePanel : Window
         _summary.enableWordWrapping = true;
         UIFactory.Place(_summary.rectTransform, 14f, 47f, Width - 230f, 48f);
         UIFactory.Place(UIFactory.CreateButton("Log", Root, "Level log", 12f, ExperienceTracker.ToggleBloodcraftLog, 12f, true).Rect,
-            Width - 208f, 51f, 96f, RowHeight);
+            Width - 208f, ContentTop, 96f, RowHeight);
         UIFactory.Place(UIFactory.CreateButton("Reset", Root, "Reset", 12f, ExperienceTracker.ResetCurrent, 12f, true).Rect,
-            Width - 100f, 51f, 88f, RowHeight);
+            Width - 100f, ContentTop, 88f, RowHeight);
 
         CreateTable(new[] { "Group", "Active", "Quest", "Mobs", "V Blood", "Per hour" },
             ColX, ColW, HeaderY, RowsTop, RowHeight, _cells);

@@ -21,10 +21,10 @@ internal sealed class FamiliarPanel : Window
 		// the Summon button.
 		var inputWidth = Width - 24f - SummonWidth - 8f;
 		_input = UIFactory.CreateInputField("Name", Root, "Familiar name...", 14f, SummonTyped, 48);
-		UIFactory.Place(_input.GetComponent<RectTransform>(), 12f, 51f, inputWidth, 32f);
+		UIFactory.Place(_input.GetComponent<RectTransform>(), 12f, ContentTop, inputWidth, 32f);
 
 		var summon = UIFactory.CreateButton("Summon", Root, "Summon", 14f, () => SummonTyped(_input.text), 8f, true);
-		UIFactory.Place(summon.Rect, Width - 12f - SummonWidth, 51f, SummonWidth, 32f);
+		UIFactory.Place(summon.Rect, Width - 12f - SummonWidth, ContentTop, SummonWidth, 32f);
 		summon.SetColors(Theme.Accent, Theme.AccentHover);
 		summon.Label.fontStyle = FontStyles.Bold;
 

@@ -50,10 +50,10 @@ internal sealed class LoadoutPanel : Window
         var nameWidth = Width - 24f - SaveWidth - 8f;
 
         _input = UIFactory.CreateInputField("Name", Root, "Loadout name...", 14f, SaveTyped, 32);
-        UIFactory.Place(_input.GetComponent<RectTransform>(), 12f, 51f, nameWidth, 32f);
+        UIFactory.Place(_input.GetComponent<RectTransform>(), 12f, ContentTop, nameWidth, 32f);
 
         var save = UIFactory.CreateButton("Save", Root, "Save current", 14f, () => SaveTyped(_input.text), 8f, true);
-        UIFactory.Place(save.Rect, Width - 12f - SaveWidth, 51f, SaveWidth, 32f);
+        UIFactory.Place(save.Rect, Width - 12f - SaveWidth, ContentTop, SaveWidth, 32f);
         save.SetColors(Theme.Accent, Theme.AccentHover);
         save.Label.fontStyle = FontStyles.Bold;
 

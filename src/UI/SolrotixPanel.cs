@@ -49,10 +49,10 @@ internal sealed class SolrotixPanel : Window
         // the new state is read back.
         _toggle = UIFactory.CreateButton("Toggle", Root, "Off", 13f, () => BossAlarm.SetEnabled(!BossAlarm.Enabled),
             radius: 7f);
-        UIFactory.Place(_toggle.Rect, Width - 12f - ToggleWidth, 51f, ToggleWidth, 28f);
+        UIFactory.Place(_toggle.Rect, Width - 12f - ToggleWidth, ContentTop, ToggleWidth, 28f);
 
         UIFactory.Place(UIFactory.CreateButton("Test", Root, "Test sound", 12f, AlarmSound.Play,
-            radius: 7f).Rect, Width - 12f - ToggleWidth - 8f - TestWidth, 51f, TestWidth, 28f);
+            radius: 7f).Rect, Width - 12f - ToggleWidth - 8f - TestWidth, ContentTop, TestWidth, 28f);
 
         _status = UIFactory.CreateText("Status", Root, "", 13f, Theme.Text);
         UIFactory.Place(_status.rectTransform, 14f, StatusY, Width - 28f, 22f);

@@ -98,7 +98,7 @@ internal sealed class TeleportPanel : Window
         // compares Style so that SetColors is not called every frame.
         _toggle = UIFactory.CreateButton("Toggle", Root, "Off", 13f, () => AutoTeleport.SetEnabled(!AutoTeleport.Enabled),
             radius: 7f, outline: true);
-        UIFactory.Place(_toggle.Rect, Width - 12 - ToggleWidth, 51, ToggleWidth, 28);
+        UIFactory.Place(_toggle.Rect, Width - 12 - ToggleWidth, ContentTop, ToggleWidth, 28);
 
         _autoInfo = UIFactory.CreateText("AutoInfo", Root, string.Empty, 11f, Theme.TextDim);
         _autoInfo.enableWordWrapping = true;

@@ -35,7 +35,7 @@ internal sealed class TeleportPopout
         Root.pivot = new Vector2(0, 1);
         Image title = UIFactory.Rounded(
             UIFactory.CreatePanel("Header", Root, Theme.TitleBg, true), 7f);
-        _header = UIFactory.Place(title.rectTransform, 6, 6, Width - Pad * 2, HeaderHeight);
+        _header = UIFactory.Place(title.rectTransform, Pad, Pad, Width - Pad * 2, HeaderHeight);
 
         TextMeshProUGUI label = UIFactory.CreateText("Title", _header, "TELEPORTS", 11f, Theme.Text);
         label.fontStyle = FontStyles.Bold;

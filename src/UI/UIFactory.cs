@@ -118,7 +118,7 @@ internal static class UIFactory
         shadow.pixelsPerUnitMultiplier = 1f;
         // Fixed spill distance, independent of the target's radius; the shadow sprite is sliced at
         // multiplier 1, so this should match the softness baked into that sprite.
-        const float blur = 24f;
+        const float blur = RoundedSprites.ShadowSpread;
         // Negative insets grow the shadow past the target by blur on every side; adding offsetY to
         // the top inset and subtracting it from the bottom shifts the whole shadow down. With the
         // default 4, the top edge sits 20 above the target and the bottom edge 28 below it.

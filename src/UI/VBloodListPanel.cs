@@ -26,7 +26,7 @@ internal sealed class VBloodListPanel : Window
     private const float RowHeight = 30f;         // two ~14px text lines need room to breathe
 
     // Row children and headers are laid out explicitly (anchors default to middle-center).
-    private const float ToolbarY = 51f;          // ContentTop
+    private const float ToolbarY = ContentTop;
     private const float HeaderY = 87f;
     private const float ListTop = 113f;          // just under the header divider
     private const float FooterHeight = 28f;
