@@ -265,7 +265,7 @@ namespace DragUI.Services
             // Each tick charges at most one second of play time, so a stall or a paused frame (say
             // 40 s between ticks) adds only 1 s to ActiveSeconds. The first tick after load or
             // teardown charges nothing because _lastTickAt is 0.
-            var delta = _lastTickAt > 0 ? Math.Min(now - _lastTickAt, QuestWindowSeconds) : 0;
+            var delta = _lastTickAt > 0 ? Math.Min(now - _lastTickAt, 1) : 0;
             _lastTickAt = now;
 
             if (!EnsureLoaded()) return;

@@ -317,7 +317,7 @@ internal static class VBloodTracker
                 MarkDead(status, diedAt, serverStamp, "seen dying nearby");
                 // Only deaths under 10s old notify ExperienceTracker, so an old corpse walked past
                 // later is not counted as a fresh kill.
-                if (now - diedAt < AutoTrackRetrySeconds)
+                if (now - diedAt < 10)
                 {
                     ExperienceTracker.OnVBloodKilledNearby();
                 }

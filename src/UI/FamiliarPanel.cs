@@ -58,12 +58,12 @@ internal sealed class FamiliarPanel : Window
 		UIFactory.Fill(_scroll.Scroll.GetComponent<RectTransform>(), 5f, ListTop, 8f, FooterHeight);
 
 		_empty = UIFactory.CreateText("Empty", _scroll.Content, "Summon a familiar by name and it's saved here.", 12f, Theme.TextDim, TextAlignmentOptions.Left);
-		UIFactory.Place(_empty.rectTransform, 10f, 4f, Width - AllRowHeight, RowHeight);
+		UIFactory.Place(_empty.rectTransform, 10f, 4f, Width - 40f, RowHeight);
 
 		_allScroll = UIFactory.CreateScrollView("AllList", Root, 8f);
 		UIFactory.Fill(_allScroll.Scroll.GetComponent<RectTransform>(), 5f, 197f, 8f, FooterHeight);
 		_allEmpty = UIFactory.CreateText("Empty", _allScroll.Content, "Click List All to read every box.", 12f, Theme.TextDim, TextAlignmentOptions.Left);
-		UIFactory.Place(_allEmpty.rectTransform, 10f, 4f, Width - AllRowHeight, RowHeight);
+		UIFactory.Place(_allEmpty.rectTransform, 10f, 4f, Width - 40f, RowHeight);
 
 		_footer = UIFactory.CreateText("Footer", Root, SavedFooter, 11f, Theme.TextDim, TextAlignmentOptions.Left);
 		_footer.enableWordWrapping = true;
@@ -258,7 +258,7 @@ internal sealed class FamiliarPanel : Window
 	/// and a Save button that adds it to the quick-summon list (or just "Saved" when it's already there).
 	private RectTransform CreateAllRow(FamiliarCatalog.Familiar familiar, int index)
 	{
-		var contentWidth = Width - RowHeight;
+		var contentWidth = Width - 30f;
 		var row = UIFactory.Place(UIFactory.CreatePanel(familiar.Name, _allScroll.Content, index % 2 == 1 ? Theme.RowAlt : new Color(0, 0, 0, 0), false).rectTransform, 2f, index * AllRowHeight + 1f, contentWidth, AllRowHeight - 2f);
 
 		// With contentWidth 390 (420 - 30), this is 390 - 12 - 60 - 60 - 18 = 240 px, so the name
@@ -348,7 +348,7 @@ internal sealed class FamiliarPanel : Window
 		// Leave room for the key button and the forget button the label shares its clipping region with.
 		UIFactory.Fill(summon.Label.rectTransform, 12f, 0f, 128f, 0f);
 
-		var row = UIFactory.Place(summon.Rect, 2f, index * RowHeight + 1f, Width - RowHeight, 28f);
+		var row = UIFactory.Place(summon.Rect, 2f, index * RowHeight + 1f, Width - 30f, 28f);
 		// Name labels are recolored in Refresh to show whether that familiar is bound, out or
 		// dismissed.
 		_nameLabels[name] = summon.Label;
@@ -356,11 +356,11 @@ internal sealed class FamiliarPanel : Window
 		var key = UIFactory.CreateButton("Hotkey", row, string.Empty, 11f, () => ToggleCapture(name), 6f, true);
 		// This puts the key button at 420 - 30 - 32 - 6 - 78 = 274 px, right of the name and 6 px
 		// left of the forget button.
-		UIFactory.Place(key.Rect, Width - RowHeight - 32f - 6f - KeyWidth, 3f, KeyWidth, 22f);
+		UIFactory.Place(key.Rect, Width - 30f - 32f - 6f - KeyWidth, 3f, KeyWidth, 22f);
 		_keyButtons[name] = key;
 
 		var forget = UIFactory.CreateButton("Forget", row, "x", 13f, () => FamiliarStore.Forget(name), 6f, true);
-		UIFactory.Place(forget.Rect, Width - RowHeight - 32f, 3f, 26f, 22f);
+		UIFactory.Place(forget.Rect, Width - 30f - 32f, 3f, 26f, 22f);
 		forget.SetColors(Theme.Button, Theme.AccentHover);
 		return row;
 	}

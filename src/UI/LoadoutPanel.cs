@@ -190,7 +190,7 @@ internal sealed class LoadoutPanel : Window
         var nameText = UIFactory.CreateText("Name", rect, name, 14f, Theme.Text, TextAlignmentOptions.MidlineLeft);
         nameText.fontStyle = FontStyles.Bold;
         nameText.overflowMode = TextOverflowModes.Ellipsis;
-        UIFactory.Place(nameText.rectTransform, 12f, 4f, textWidth, BarHeight);
+        UIFactory.Place(nameText.rectTransform, 12f, 4f, textWidth, 22f);
 
         var summary = UIFactory.CreateText("Summary", rect, LoadoutService.Describe(loadout), 11f, Theme.TextDim, TextAlignmentOptions.MidlineLeft);
         summary.overflowMode = TextOverflowModes.Ellipsis;

@@ -62,16 +62,16 @@ internal abstract class StatChoicesPanel : Window
         _weapon = choices == StatChoices.Weapon;
         _none = none;
 
-        _type = UIFactory.CreateText("Type", Root, none, BadgeSize, Theme.Text);
+        _type = UIFactory.CreateText("Type", Root, none, 18f, Theme.Text);
         _type.fontStyle = FontStyles.Bold;
-        UIFactory.Place(_type.rectTransform, BarHeight, HeaderY, Width - LegendX, 26f);
+        UIFactory.Place(_type.rectTransform, 14f, HeaderY, Width - LegendX, 26f);
 
         _level = UIFactory.CreateText("Level", Root, string.Empty, 13f, Theme.TextDim, TextAlignmentOptions.MidlineRight);
-        UIFactory.Place(_level.rectTransform, Width - BarHeight - 180f, HeaderY, 180f, 26f);
+        UIFactory.Place(_level.rectTransform, Width - 14f - 180f, HeaderY, 180f, 26f);
 
         var barPanel = UIFactory.CreatePanel("Progress", Root, Theme.Button, false);
         _bar = UIFactory.Rounded(barPanel, 5f).rectTransform;
-        UIFactory.Place(_bar, BarHeight, BarY, Width - (2f * BarHeight), BarHeight);
+        UIFactory.Place(_bar, 14f, BarY, Width - 28f, BarHeight);
 
         var fillPanel = UIFactory.CreatePanel("Fill", _bar, Theme.Accent, false);
         _fill = UIFactory.Rounded(fillPanel, 4f).rectTransform;
@@ -83,18 +83,18 @@ internal abstract class StatChoicesPanel : Window
 
         _heading = UIFactory.CreateText("Heading", Root, string.Empty, 11f, Theme.TextDim);
         _heading.characterSpacing = 3f;
-        UIFactory.Place(_heading.rectTransform, BarHeight, HeadingY, 186f, 20f);
+        UIFactory.Place(_heading.rectTransform, 14f, HeadingY, 186f, 20f);
 
         _legend = UIFactory.CreateText("Legend", Root, string.Empty, 11f, Theme.TextDim, TextAlignmentOptions.MidlineRight);
-        UIFactory.Place(_legend.rectTransform, LegendX, HeadingY, Width - BarHeight - LegendX, 20f);
+        UIFactory.Place(_legend.rectTransform, LegendX, HeadingY, Width - 14f - LegendX, 20f);
 
         _legendSwatch = UIFactory.Rounded(UIFactory.CreatePanel("LegendSwatch", Root, Theme.Button, false), 3f).rectTransform;
-        UIFactory.Place(_legendSwatch, LegendX, HeadingY + 3f, BarHeight, BarHeight);
+        UIFactory.Place(_legendSwatch, LegendX, HeadingY + 3f, 14f, 14f);
         UIFactory.AddOutline(_legendSwatch, 3f, Theme.Synergy);
         // The swatch stays hidden until a class is known to be chosen.
         _legendSwatch.gameObject.SetActive(false);
 
-        UIFactory.CreateDivider(Root, BarHeight - 2f, 120f, Width - (2f * (BarHeight - 2f)));
+        UIFactory.CreateDivider(Root, 12f, 120f, Width - 24f);
 
         // Three columns across the width minus 12 px side margins and two gaps: with Width 540,
         // (540 - 24 - 12) / 3 = 168.
@@ -108,21 +108,21 @@ internal abstract class StatChoicesPanel : Window
 
         _status = UIFactory.CreateText("Status", Root, string.Empty, 12f, Theme.TextDim);
         _status.enableWordWrapping = true;
-        UIFactory.Place(_status.rectTransform, BarHeight, StatusY, Width - ButtonHeight, StatusHeight);
+        UIFactory.Place(_status.rectTransform, 14f, StatusY, Width - 28f, StatusHeight);
 
         UIFactory.Place(UIFactory.CreateButton("Refresh", Root, "Refresh", 13f, () =>
         {
             _choices.Refresh();
             Refresh();
-        }, radius: 7f).Rect, BarHeight - 2f, ButtonsY, ButtonWidth, ButtonHeight);
+        }, radius: 7f).Rect, 12f, ButtonsY, ButtonWidth, ButtonHeight);
 
         _reset = UIFactory.CreateButton("Reset", Root, "Reset stats", 13f, AskReset, radius: 7f);
-        UIFactory.Place(_reset.Rect, Width - (BarHeight - 2f) - ButtonWidth, ButtonsY, ButtonWidth, ButtonHeight);
+        UIFactory.Place(_reset.Rect, Width - 12f - ButtonWidth, ButtonsY, ButtonWidth, ButtonHeight);
         _reset.SetColors(Theme.Button, Theme.AccentHover);
 
         var footer = UIFactory.CreateText("Footer", Root, footerText, 11f, Theme.TextDim);
         footer.enableWordWrapping = true;
-        UIFactory.Place(footer.rectTransform, BarHeight, FooterY, Width - ButtonHeight, FooterHeight);
+        UIFactory.Place(footer.rectTransform, 14f, FooterY, Width - 28f, FooterHeight);
 
         // Made last so it is created after the tiles and buttons.
         _prompt = new ConfirmDialog(Root);
@@ -141,7 +141,7 @@ internal abstract class StatChoicesPanel : Window
         tile.Button.Label.fontStyle = FontStyles.Bold;
         UIFactory.Place(tile.Button.Label.rectTransform, 10f, 8f, width - 36f, 20f);
         tile.Value = UIFactory.CreateText("Value", tile.Button.Rect, string.Empty, 11f, Theme.TextDim);
-        UIFactory.Place(tile.Value.rectTransform, 10f, 30f, width - 20f, BadgeSize);
+        UIFactory.Place(tile.Value.rectTransform, 10f, 30f, width - 20f, 18f);
 
         var dot = UIFactory.CreateDot(tile.Button.Rect, width - BadgeSize - 7f, 7f, BadgeSize, Theme.Text);
         tile.Badge = dot.rectTransform;
@@ -201,7 +201,7 @@ internal abstract class StatChoicesPanel : Window
         // The percent is clamped to 0..1 so the fill never spills past the bar.
         var percent = _choices.HasProgress ? Mathf.Clamp01(_choices.Percent / 100f) : 0f;
         // The fill spans the bar's inner width, the bar width less a 1 px inset on each side.
-        _fill.sizeDelta = new Vector2((Width - (2f * BarHeight) - 2f) * percent, BarHeight - 2f);
+        _fill.sizeDelta = new Vector2((Width - 28f - 2f) * percent, BarHeight - 2f);
         Set(_barLabel, _choices.HasProgress ? $"{_choices.Percent}% to next level" : string.Empty);
 
         var chosen = _choices.Count;
@@ -242,7 +242,7 @@ internal abstract class StatChoicesPanel : Window
         var legendWidth = _legend.GetPreferredValues(text).x;
         // The swatch sits just left of the right-aligned text, but never left of LegendX when the
         // text is long.
-        UIFactory.Place(_legendSwatch, Mathf.Max(LegendX, Width - BarHeight - legendWidth - 6f - BarHeight), HeadingY + 3f, BarHeight, BarHeight);
+        UIFactory.Place(_legendSwatch, Mathf.Max(LegendX, Width - 14f - legendWidth - 6f - 14f), HeadingY + 3f, 14f, 14f);
     }
 
     private void Restyle(Tile tile, bool known, bool full)

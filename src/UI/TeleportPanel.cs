@@ -102,7 +102,7 @@ internal sealed class TeleportPanel : Window
 
         _autoInfo = UIFactory.CreateText("AutoInfo", Root, string.Empty, 11f, Theme.TextDim);
         _autoInfo.enableWordWrapping = true;
-        UIFactory.Place(_autoInfo.rectTransform, 14, 81, Width - 28, RemoveWidth);
+        UIFactory.Place(_autoInfo.rectTransform, 14, 81, Width - 28, 26);
 
         // ---- Pending requests ----
         MutedHeading("PENDING REQUESTS", PendingY);
@@ -117,10 +117,10 @@ internal sealed class TeleportPanel : Window
         _listHeading.rectTransform.sizeDelta = new Vector2(Width - 28 - 176, 20);
         UIFactory.Place(UIFactory.CreateButton("Refresh", Root, "Refresh", 12f, TeleportStore.Refresh, radius: 6f,
                 outline: true).Rect,
-            Width - 12 - SetWidth, 234, SetWidth, StatusHeight);
+            Width - 12 - SetWidth, 234, SetWidth, 22);
         UIFactory.Place(UIFactory.CreateButton("PopOut", Root, "Pop out", 12f, togglePopout, radius: 6f,
             outline: true).Rect,
-            Width - 12 - SetWidth - 6 - SetWidth, 234, SetWidth, StatusHeight);
+            Width - 12 - SetWidth - 6 - SetWidth, 234, SetWidth, 22);
 
         UIFactory.CreateDivider(Root, 12, ListTop - 4, Width - 24);
         _listScroll = UIFactory.CreateScrollView("List", Root, 8f);
@@ -195,10 +195,10 @@ internal sealed class TeleportPanel : Window
             _pendingTimers[name] = timer;
 
             UIFactory.Place(UIFactory.CreateButton("Deny", rect, "Deny", 12f, () => AutoTeleport.Deny(name),
-                radius: 6f, outline: true).Rect, rowWidth - 64 - 6, 4, 64, StatusHeight);
+                radius: 6f, outline: true).Rect, rowWidth - 64 - 6, 4, 64, 22);
             UIFactory.ButtonRef accept = UIFactory.CreateButton("Accept", rect, "Accept", 12f,
                 () => AutoTeleport.AcceptManually(name), radius: 6f, outline: true);
-            UIFactory.Place(accept.Rect, rowWidth - 64 - 6 - 76 - 6, 4, 76, StatusHeight);
+            UIFactory.Place(accept.Rect, rowWidth - 64 - 6 - 76 - 6, 4, 76, 22);
             accept.SetColors(Theme.Accent, Theme.AccentHover);
             _pendingRows.Add(rect);
         }
@@ -244,7 +244,7 @@ internal sealed class TeleportPanel : Window
             TextMeshProUGUI serverHeading = UIFactory.CreateText("ServerHeading", _listScroll.Content,
                 "SERVER TELEPORTS", 11f, Theme.TextDim);
             serverHeading.characterSpacing = 3f;
-            UIFactory.Place(serverHeading.rectTransform, 10, index * RowHeight + 8, rowWidth, StatusHeight);
+            UIFactory.Place(serverHeading.rectTransform, 10, index * RowHeight + 8, rowWidth, 22);
             _listRows.Add(serverHeading.rectTransform);
             index++;
 
@@ -301,13 +301,13 @@ internal sealed class TeleportPanel : Window
                 $"This deletes your {name} teleport on the server (.stp rtp). Its slot frees up for a new one.",
                 "Remove", () => TeleportStore.Remove(name)),
             radius: 6f, outline: true);
-        UIFactory.Place(remove.Rect, x, 4, RemoveWidth, StatusHeight);
+        UIFactory.Place(remove.Rect, x, 4, RemoveWidth, 22);
         remove.SetColors(Theme.Button, Theme.AccentHover);
         x -= HereWidth + 6;
 
         UIFactory.Place(UIFactory.CreateButton("Here", rect, "Here", 12f,
                 () => _prompt.Show($"Move {name} here?", $"This moves your {name} teleport to where you're standing now. Its old spot is lost.", "Move here", () => TeleportStore.ResetHere(name)), radius: 6f, outline: true).Rect,
-            x, 4, HereWidth, StatusHeight);
+            x, 4, HereWidth, 22);
         x = KeyAndGo(rect, name, x);
 
         NameLabel(rect, name, x - 16, Theme.Text);
@@ -331,13 +331,13 @@ internal sealed class TeleportPanel : Window
         x -= KeyWidth + 6;
         UIFactory.ButtonRef key = UIFactory.CreateButton("Hotkey", rect, string.Empty, 11f,
             () => ToggleCapture(name), radius: 6f, outline: true);
-        UIFactory.Place(key.Rect, x, 4, KeyWidth, StatusHeight);
+        UIFactory.Place(key.Rect, x, 4, KeyWidth, 22);
         _keyButtons[name] = key;
 
         x -= GoWidth + 6;
         UIFactory.ButtonRef go = UIFactory.CreateButton("Go", rect, "Go", 12f,
             () => TeleportStore.Teleport(name), radius: 6f, outline: true);
-        UIFactory.Place(go.Rect, x, 4, GoWidth, StatusHeight);
+        UIFactory.Place(go.Rect, x, 4, GoWidth, 22);
         go.SetColors(Theme.Accent, Theme.AccentHover);
         return x;
     }
@@ -352,7 +352,7 @@ internal sealed class TeleportPanel : Window
         input = UIFactory.CreateInputField("Name", rect, "Empty slot: name a teleport...", 12f, _ => SetHere(input!), 24);
         UIFactory.Place(input!.GetComponent<RectTransform>(), 8, 3, rowWidth - 8 - SetWidth - 12, 24);
         UIFactory.Place(UIFactory.CreateButton("Set", rect, "Set here", 12f, () => SetHere(input!), radius: 6f, outline: true).Rect,
-            rowWidth - 6 - SetWidth, 4, SetWidth, StatusHeight);
+            rowWidth - 6 - SetWidth, 4, SetWidth, 22);
         return rect;
     }
 

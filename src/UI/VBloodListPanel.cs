@@ -189,7 +189,7 @@ internal sealed class VBloodListPanel : Window
             if (!shown) continue;
 
             // Row y = index * 30 + 1, so the third shown row sits at y=61.
-            UIFactory.Place(row.Rect, 2f, next * RowHeight + 1f, Width - RowHeight, FooterHeight);
+            UIFactory.Place(row.Rect, 2f, next * RowHeight + 1f, Width - 30f, RowHeight - 2f);
             var normal = hunted ? Theme.RowHunted :
                 next % 2 == 1 ? Theme.RowAlt : new Color(0, 0, 0, 0);
             // Hover only raises the alpha by 0.08, so a transparent row becomes a faint wash when
